@@ -1,0 +1,59 @@
+using System;
+using Gdk;
+using Gtk;
+
+namespace MyInventory.UI
+{
+	#region Using Directives
+
+	#endregion
+
+	public class CursorShape : IDisposable
+	{
+		#region Fields (1)
+
+		private Window mWindow;
+
+		#endregion Fields
+
+		#region Constructors (1)
+
+		public CursorShape(Window window, CursorType cursorType)
+		{
+			mWindow = window;
+			window.GdkWindow.Cursor = new Cursor(cursorType);
+			while (Application.EventsPending())
+			{
+				Application.RunIteration ();
+			}
+		}
+
+		#endregion Constructors
+
+		#region IDisposable Members (2)
+
+		public void Dispose()
+		{
+          this.Dispose(true);
+          GC.SuppressFinalize(this);
+        }
+
+      protected virtual void Dispose(bool disposing)
+      {
+        if (!this.disposed)
+        {
+          if (disposing)
+          {
+            mWindow.GdkWindow.Cursor = new Gdk.Cursor(Gdk.CursorType.LeftPtr);
+ 				  }
+        }
+        disposed = true;
+      }
+
+		#endregion
+    #region Part of IDisposable pattern
+
+		private bool disposed;
+		#endregion Part of IDisposable pattern
+ 	}
+}

@@ -1,0 +1,51 @@
+using Divan;
+using MyInventory.Model;
+using System.Collections.Generic;
+
+namespace MyInventory.Repositories
+{
+	public class ByteStream
+	{
+		public ByteStream ()
+		{
+		}
+		
+		public void Save(ICouchDatabase couchDb, Model.ByteStream b)
+		{
+			if (!couchDb.HasDocument(b.Id as string))
+			{
+				((ICouchDatabase)couchDb).SaveDocument(b);
+			}
+		}
+		
+		Dictionary<string, Model.ByteStream> mByteStreamCache = new Dictionary<string, Model.ByteStream>();
+		
+		public bool HasBytestream (ICouchDatabase couchDb, string id)
+		{
+			if (mByteStreamCache.ContainsKey (id)) 
+				return true;
+			
+			return couchDb.HasDocument(id as string);
+		}
+		
+		public void Delete(ICouchDatabase couchDb, Model.ByteStream b)
+		{
+			couchDb.DeleteDocument(b.Id, b.Rev);
+		}
+		
+		public Model.ByteStream GetById (ICouchDatabase couchDb, string id)
+		{
+			if (!mByteStreamCache.ContainsKey (id)) 
+			{
+				var val = couchDb.GetDocument<Model.ByteStream>(id as string);
+				if (val != null)
+					mByteStreamCache.Add (id, val);
+			}
+			
+			if (mByteStreamCache.ContainsKey (id))
+				return mByteStreamCache [id];
+			else
+				return null;
+	}	
+	}
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Runtime.Serialization;
+
+[Serializable]
+public class IarException: Exception
+{
+	#region Constructors
+	/// <summary>
+	/// Default constructor.
+	/// </summary>
+	public IarException()
+		: base()
+	{
+	}
+	
+	/// <summary>
+	/// Constructor with a 'reason' parameter.
+	/// </summary>
+	/// <param name="message">Message describing the exception.</param>
+	public IarException(string message)
+		: base(message)
+	{
+	}
+
+	/// <summary>
+	/// Constructor with a 'reason' parameter and inner exception.
+	/// </summary>
+	/// <param name="message">Message describing the exception.</param>
+	/// <param name="inner">Inner exception where applicable.</param>
+	public IarException(
+		string message,
+		System.Exception inner)
+		: base(message,
+		       inner)
+	{
+	}
+	
+	/// <summary>
+	/// Constructor for serialization support.
+	/// </summary>
+	/// <param name="info">Serialization info.</param>
+	/// <param name="context">Streaming context.</param>
+	protected IarException(
+		SerializationInfo info,
+		StreamingContext context)
+		: base(info,
+		       context)
+	{
+	}
+	#endregion
+}
