@@ -7,7 +7,6 @@ using OpenMetaverse.Assets;
 using System.Linq;
 using MyInventory;
 using System.Threading;
-using OpenMetaverse.StructuredData;
 using MyInventory.Sources.Grid;
 
 namespace MyInventory.Model.Assets

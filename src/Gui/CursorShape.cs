@@ -12,13 +12,13 @@ namespace MyInventory.UI
 	{
 		#region Fields (1)
 
-		private Window mWindow;
+		private Gtk.Window mWindow;
 
 		#endregion Fields
 
 		#region Constructors (1)
 
-		public CursorShape(Window window, CursorType cursorType)
+		public CursorShape(Gtk.Window window, CursorType cursorType)
 		{
 			mWindow = window;
 			window.GdkWindow.Cursor = new Cursor(cursorType);
@@ -35,7 +35,7 @@ namespace MyInventory.UI
 		public void Dispose()
 		{
           this.Dispose(true);
-          GC.SuppressFinalize(this);
+          System.GC.SuppressFinalize(this);
         }
 
       protected virtual void Dispose(bool disposing)

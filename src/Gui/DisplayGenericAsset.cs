@@ -8,6 +8,7 @@ namespace MyInventory.UI
     #region Using Directives
 
     using Gtk;
+    using Item = MyInventory.Model.Item;
 
     #endregion
 

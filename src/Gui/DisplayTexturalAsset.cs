@@ -7,6 +7,7 @@ using OpenMetaverse;
 
 
 using Gtk;
+using Item = MyInventory.Model.Item;
 
 namespace MyInventory.UI
 {

@@ -1,8 +1,6 @@
 using System;
 using OpenMetaverse;
 using OpenMetaverse.Assets;
-using OpenMetaverse.Http;
-using OpenMetaverse.StructuredData;
 using Divan;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -10,7 +8,6 @@ using log4net;
 using MyInventory.Model.Serializing;
 using MyInventory.Model.Assets;
 using MyInventory.Sources;
-using MyInventory.Helpers;
 using MyInventory.Sources.Grid;
 
 namespace MyInventory.Model

@@ -2,7 +2,6 @@ using System;
 using OpenMetaverse;
 using log4net;
 using Divan;
-using Divan.Resources;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

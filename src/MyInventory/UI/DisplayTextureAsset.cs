@@ -48,7 +48,7 @@ namespace MyInventory.UI
 			{
 				if (hasJpeg)
 				{
-					string tempfile = Path.GetTempFileName();
+					string tempfile = System.IO.Path.GetTempFileName();
 
 					if (ConvertToJpg(asset.Data, tempfile))
 					{

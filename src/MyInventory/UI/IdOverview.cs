@@ -3,6 +3,7 @@ namespace MyInventory.UI
 	using System.ComponentModel;
 
 	using Gtk;
+	using Item = MyInventory.Model.Item;
 
 	using Mono.Unix;
 

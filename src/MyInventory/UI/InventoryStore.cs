@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Gtk;
+using Item = MyInventory.Model.Item;
 using MyInventory.Model;
 using MyInventory.Model.Assets;
 using MyInventory.UI.Infrastructure;
@@ -20,7 +21,7 @@ namespace MyInventory.UI
 		/// <summary>
 		/// The Disposed event is used to notify the inventory has gone out of context
 		/// </summary>
-		public event Action Disposed = delegate {};
+		public event System.Action Disposed = delegate {};
 		
 		protected TreeView View;
 		

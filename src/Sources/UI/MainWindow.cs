@@ -332,7 +332,7 @@ namespace MyInventory.UI
                 export.Submenu = exportMenu;
 
                 // Retrieve all accounts and create the menu items
-                MyInventory.Sources.Grid.Account[] accounts = MyInventory.Sources.Grid.Repositories.Accounts.GetAll(this.mCouchDb);
+                var accounts = MyInventory.Sources.Grid.Repositories.Accounts.GetAll(this.mCouchDb);
                 foreach (var a in accounts)
                 {
                     if (a.Inventory.Root != null)
@@ -754,9 +754,9 @@ namespace MyInventory.UI
             {
                 foreach (string file in filenames)
                 {
-                    if (Path.GetExtension(file) == ".zip" && !IarSource.IsZipfileUseable(file))
+                    if (System.IO.Path.GetExtension(file) == ".zip" && !IarSource.IsZipfileUseable(file))
                     {
-                        ShowMessagebox(Path.GetFileName(file) + " is too complex to process, try to manually unzip the file");
+                        ShowMessagebox(System.IO.Path.GetFileName(file) + " is too complex to process, try to manually unzip the file");
                         return;
                     }
 

@@ -6,7 +6,6 @@ using log4net;
 using OpenMetaverse;
 using MyInventory.Model;
 using MyInventory.UI.Infrastructure;
-using OpenMetaverse.Packets;
 
 namespace MyInventory.Sources.Grid
 {

@@ -5,7 +5,6 @@ using log4net;
 using OpenMetaverse;
 using MyInventory.Model;
 using MyInventory.UI.Infrastructure;
-using OpenMetaverse.Packets;
 
 namespace MyInventory.Sources.Grid
 {
@@ -50,7 +49,7 @@ namespace MyInventory.Sources.Grid
 
 		public void  FindItemToRetrieveRecursively (Folder folder, IDownloadPolicy policy)
 		{
-			if (folder.PreferredType == FolderType.Trash) 
+			if (folder.PreferredType == AssetType.TrashFolder) 
 			{
 				return;
 			}

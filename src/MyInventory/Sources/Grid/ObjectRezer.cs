@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using log4net;
 using OpenMetaverse;
-using OpenMetaverse.Packets;
 using MyInventory.Model;
 
 namespace MyInventory.Sources.Grid

@@ -16,7 +16,7 @@ namespace MyInventory.Sources.Grid.UI
         // List of grids
         class GridList : ISubscriber, IDisposable
         {
-            public event Action Disposed = delegate() { };
+            public event System.Action Disposed = delegate() { };
             Gtk.TreeView mTreeCtl;
             Gtk.ListStore mStore;
             ICouchDatabase mCouchDb;
@@ -91,6 +91,7 @@ namespace MyInventory.Sources.Grid.UI
                 {
                     foreach (var doc in docs)
                     {
+                        doc.Document.Accounts = new List<Account>(MyInventory.Sources.Grid.Repositories.Accounts.GetByGridId(mCouchDb, doc.Document.Id));
                         // Append values to store
                         mStore.AppendValues(doc.Document);
                     }
@@ -204,7 +205,7 @@ namespace MyInventory.Sources.Grid.UI
 
         class AccountList : ISubscriber, IDisposable
         {
-            public event Action Disposed = delegate() { };
+            public event System.Action Disposed = delegate() { };
             Dictionary<Guid, TreeIter> mIterDictionary = new Dictionary<Guid, TreeIter>();
             ICouchDatabase mCouchDb;
             bool disposed;
@@ -290,6 +291,7 @@ namespace MyInventory.Sources.Grid.UI
                 {
                     // Add accounts for grid
                     var accounts = MyInventory.Sources.Grid.Repositories.Accounts.GetByGridId(mCouchDb, grid.Id);
+                    grid.Accounts = new List<Account>(accounts);
                     foreach (var account in accounts)
                     {
                         // Append values to store and store result in dictionary

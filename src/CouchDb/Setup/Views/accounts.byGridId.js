@@ -1,0 +1,5 @@
+function(doc) {
+  if (doc.docType == "Account") {
+    emit(doc.GridId, doc);
+  }
+}

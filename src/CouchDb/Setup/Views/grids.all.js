@@ -1,0 +1,5 @@
+function(doc) {
+  if (doc.docType == "Grid") {
+    emit(doc.Nick, doc);
+  }
+}

@@ -1,0 +1,5 @@
+function(doc) {
+  if (doc.docType == "Iar") {
+    emit(doc.Name, doc);
+  }
+}
