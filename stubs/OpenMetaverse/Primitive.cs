@@ -404,6 +404,46 @@ namespace OpenMetaverse
             return profileHollow * 0.00002f;
         }
 
+        public static ushort PackBeginCut(float beginCut)
+        {
+            return (ushort)Math.Round(beginCut / 0.00002f);
+        }
+
+        public static ushort PackEndCut(float endCut)
+        {
+            return (ushort)(50000 - Math.Round(endCut / 0.00002f));
+        }
+
+        public static byte PackPathScale(float pathScale)
+        {
+            return (byte)(200 - Math.Round(pathScale / 0.01f));
+        }
+
+        public static sbyte PackPathShear(float pathShear)
+        {
+            return (sbyte)Math.Round(pathShear / 0.01f);
+        }
+
+        public static sbyte PackPathTwist(float pathTwist)
+        {
+            return (sbyte)Math.Round(pathTwist / 0.01f);
+        }
+
+        public static sbyte PackPathTaper(float pathTaper)
+        {
+            return (sbyte)Math.Round(pathTaper / 0.01f);
+        }
+
+        public static byte PackPathRevolutions(float pathRevolutions)
+        {
+            return (byte)Math.Round((pathRevolutions - 1f) / 0.015f);
+        }
+
+        public static ushort PackProfileHollow(float profileHollow)
+        {
+            return (ushort)Math.Round(profileHollow / 0.00002f);
+        }
+
         public override bool Equals(object obj)
         {
             Primitive other = obj as Primitive;

@@ -54,7 +54,9 @@ namespace MyInventory.Tests
             var couchDb = TestDatabase.Create();
             Import(couchDb);
 
-            var notecard = new OpenMetaverse.Assets.AssetNotecard(new UUID(NotecardAssetId), Context.Assets.GetByAssetId(couchDb, NotecardAssetId).Data);
+            var stored = new AssetReference(NotecardAssetId);
+            stored.Realize(couchDb);
+            var notecard = new OpenMetaverse.Assets.AssetNotecard(new UUID(NotecardAssetId), stored.Asset.Data);
             Assert.True(notecard.Decode());
             Assert.Equal(TextureAssetId, notecard.EmbeddedItems.Single().AssetUUID.Guid);
 
@@ -71,6 +73,23 @@ namespace MyInventory.Tests
             Assert.Equal(new Vector3(0.5f, 1f, 2f), omv.Scale);
             Assert.Equal(0.5f, omv.PrimData.ProfileHollow, 3);
             Assert.Equal(5f, omv.Light.Radius, 3);
+        }
+
+        [Fact]
+        public void TextureDecodesToItsPixels()
+        {
+            var couchDb = TestDatabase.Create();
+            Import(couchDb);
+            var texture = new AssetReference(TextureAssetId);
+            texture.Realize(couchDb);
+
+            OpenMetaverse.Imaging.ManagedImage managed;
+            System.Drawing.Image image;
+            Assert.True(OpenMetaverse.Imaging.OpenJPEG.DecodeToImage(texture.Asset.Data, out managed, out image));
+            var bitmap = (System.Drawing.Bitmap)image;
+            for (int y = 0; y < 8; y++)
+                for (int x = 0; x < 8; x++)
+                    Assert.Equal(System.Drawing.Color.FromArgb(36 * x, 36 * y, (x + y) % 2 == 1 ? 255 : 0).ToArgb(), bitmap.GetPixel(x, y).ToArgb());
         }
 
         [Fact]

@@ -14,6 +14,7 @@ using OpenMetaverse;
 using MyInventory.Model;
 using MyInventory.Model.Assets;
 using MyInventory.Sources.Grid;
+using MyInventory.Sources.Iar;
 using MyInventory.UI.Infrastructure;
 
 using Asset = MyInventory.Model.Asset;
@@ -100,9 +101,23 @@ namespace MyInventory.Destinations
             }
         }
 
-        private Guid Login(Account account)
+        /// <summary>
+        /// The avatar id of an account that has not logged in yet, from a login at its grid
+        /// </summary>
+        private static Guid Login(Account account)
         {
-            throw new NotImplementedException();
+            var client = new GridClient();
+            if (!client.Network.Login(account.FirstName, account.LastName, account.Password, Utilities.EnsureHttpProtocol(account.Grid.LoginUrl)))
+                throw new InvalidOperationException("the login failed: " + client.Network.LoginMessage);
+            try
+            {
+                account.AvatarId = client.Self.AgentID.Guid;
+                return account.AvatarId;
+            }
+            finally
+            {
+                client.Network.Logout();
+            }
         }
 
         #region Walking "My inventory"
@@ -171,8 +186,14 @@ namespace MyInventory.Destinations
                 copy.OwnerId = mOwnerId;
                 if (!CallInventoryForResult("ADDITEM", copy.ToOpenSimXInventory()))
                 {
-                    Logger.WarnFormat("The inventory service did not add the item '{0}' ({1}), is it there already?", item.Name, item.Id);
-                    mFailures++;
+                    // the grid refuses the item's id when another avatar there has it already: the copy gets its own
+                    copy.Id = Guid.NewGuid();
+                    Logger.InfoFormat("The item '{0}' ({1}) is exported as {2}", item.Name, item.Id, copy.Id);
+                    if (!CallInventoryForResult("ADDITEM", copy.ToOpenSimXInventory()))
+                    {
+                        Logger.WarnFormat("The inventory service did not add the item '{0}' ({1})", item.Name, item.Id);
+                        mFailures++;
+                    }
                 }
             }
             catch (Exception e) when (!(e is WebException))
@@ -193,7 +214,8 @@ namespace MyInventory.Destinations
         /// </summary>
         private void UploadAsset(Guid assetId, string name, string description, string creatorId)
         {
-            if (assetId == Guid.Empty || !mUploadedAssets.Add(assetId))
+            // assets every grid has (the default textures) are not in archives nor uploaded
+            if (assetId == Guid.Empty || KnownAssetIds.IsKnown(assetId) || !mUploadedAssets.Add(assetId))
                 return;
 
             Asset asset = Context.Assets.GetByAssetId(mCouchDb, assetId);
@@ -208,7 +230,7 @@ namespace MyInventory.Destinations
             {
                 var primitives = ((ObjectAsset)asset).Primitives;
                 foreach (Prim prim in primitives)
-                    UploadPrimDependencies(prim);
+                    UploadPrimDependencies(prim, name);
                 if (primitives.Count > 0)
                     data = ToSceneObjectGroup(primitives);
             }
@@ -222,7 +244,7 @@ namespace MyInventory.Destinations
                 if (asset is CompoundAsset)
                 {
                     foreach (AssetReference sub in ((CompoundAsset)asset).SubAssets)
-                        UploadAsset(sub.Reference, string.Empty, string.Empty, creatorId);
+                        UploadAsset(sub.Reference, name, string.Empty, creatorId);
                 }
                 if (!string.IsNullOrEmpty(asset.ByteStreamId))
                 {
@@ -237,10 +259,10 @@ namespace MyInventory.Destinations
                 Logger.WarnFormat("The asset {0} of '{1}' has no data in the database, it is not uploaded", assetId, name);
                 return;
             }
-            PostAsset(assetId, asset.AssetType, data, name, description, creatorId);
+            PostAsset(assetId, asset.AssetType, data, string.IsNullOrEmpty(asset.Name) ? name : asset.Name, description, creatorId);
         }
 
-        private void UploadPrimDependencies(Prim prim)
+        private void UploadPrimDependencies(Prim prim, string objectName)
         {
             var textures = new List<Guid>();
             if (prim.DefaultTexture != null)
@@ -253,7 +275,7 @@ namespace MyInventory.Destinations
                 textures.Add(prim.Mesh.Reference);
 
             foreach (Guid texture in textures)
-                UploadAsset(texture, string.Empty, string.Empty, string.Empty);
+                UploadAsset(texture, objectName, string.Empty, string.Empty);
 
             if (prim.TaskFolder != null)
             {

@@ -115,7 +115,7 @@ namespace MyInventory.Sources.Iar
         {
             filePath = null;
             data = null;
-            if(mEofReached)
+            if(mEofReached || mCurrentTarEntry == null)
             {
                return false;
             }
@@ -172,7 +172,7 @@ namespace MyInventory.Sources.Iar
             mCurrentTarEntry = mTar.GetNextEntry();
 
             // Return false when there are no more entries
-            return !(mCurrentTarEntry == null);
+            return true;
         }
 
         public IEnumerable<PathElement> Path

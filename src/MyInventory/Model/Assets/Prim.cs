@@ -727,7 +727,7 @@ namespace MyInventory.Model.Assets
             XmlReader reader,
             Prim p)
         {
-            Primitive.ConstructionData result = new Primitive.ConstructionData();
+            Primitive.ConstructionData result = p.OmvPrimitive.PrimData;
             p.OmvPrimitive.PrimData.ProfileCurve = (ProfileCurve)(byte)reader.ReadElementContentAsInt("ProfileCurve", string.Empty);
 
             byte[] textureData = Convert.FromBase64String(reader.ReadElementString("TextureEntry"));
@@ -844,7 +844,7 @@ namespace MyInventory.Model.Assets
             result.OmvPrimitive.Properties.Name = reader.ReadElementString("Name");
             result.OmvPrimitive.PrimData.Material = (Material)(byte)reader.ReadElementContentAsInt("Material", string.Empty);
             result.PassTouches = reader.ConditionalReadElementContentAsBoolean("PassTouches");
-            result.PassCollisions = reader.ConditionalReadElementContentAsBoolean("passCollisions");
+            result.PassCollisions = reader.ConditionalReadElementContentAsBoolean("PassCollisions");
             result.OmvPrimitive.RegionHandle = (ulong)reader.ReadElementContentAsLong("RegionHandle", string.Empty);
             result.ScriptAccessPin = reader.ReadElementContentAsInt("ScriptAccessPin", string.Empty);
 
@@ -956,7 +956,8 @@ namespace MyInventory.Model.Assets
 
             writer.WriteValue("AssetID", item.AssetId);
             writer.WriteValue("BasePermissions", (uint)item.Permissions.BaseMask);
-            writer.WriteValue("CreatorID", item.CreatorId);
+            writer.WriteValue("CreationDate", Utils.DateTimeToUnixTime(item.CreationDate));
+            writer.WriteValue("CreatorID", new UUID(item.CreatorId));
             writer.WriteValue("Description", item.Description);
             writer.WriteValue("EveryonePermissions", (uint)item.Permissions.EveryoneMask);
             writer.WriteValue("Flags", item.Flags);
@@ -971,6 +972,7 @@ namespace MyInventory.Model.Assets
             writer.WriteValue("OwnerID", item.OwnerId);
             writer.WriteValue("CurrentPermissions", (uint)item.Permissions.OwnerMask);
             writer.WriteValue("ParentID", item.ParentId);
+            writer.WriteValue("ParentPartID", OmvPrimitive.ID);
             writer.WriteValue("PermsGranter", Guid.Empty);
             writer.WriteValue("PermsMask", 0);
             writer.WriteValue("Type", (int)item.AssetType);
@@ -988,7 +990,7 @@ namespace MyInventory.Model.Assets
             {
                 WriteTaskFolderItem(writer, item);
             }
-            writer.WriteEndElement();
+            writer.WriteFullEndElement();
         }
 
         public void WriteXml(XmlWriter writer)
@@ -1013,6 +1015,7 @@ namespace MyInventory.Model.Assets
             writer.WriteValue("RotationOffset", OmvPrimitive.Rotation);
             writer.WriteValue("Velocity", OmvPrimitive.Velocity);
             writer.WriteValue("AngularVelocity", OmvPrimitive.AngularVelocity);
+            writer.WriteValue("Acceleration", OmvPrimitive.Acceleration);
 
             writer.WriteValue("Description", OmvPrimitive.Properties.Description);
 
@@ -1061,6 +1064,7 @@ namespace MyInventory.Model.Assets
             writer.WriteValue("GroupMask", (int)OmvPrimitive.Properties.Permissions.GroupMask);
             writer.WriteValue("EveryoneMask", (int)OmvPrimitive.Properties.Permissions.EveryoneMask);
             writer.WriteValue("NextOwnerMask", (int)OmvPrimitive.Properties.Permissions.NextOwnerMask);
+            writer.WriteValue("Flags", OmvPrimitive.Flags.ToString().Replace(",", ""));
 
             writer.WriteValue("CollisionSound", CollisionSound);
             writer.WriteValue("CollisionSoundVolume", CollisionSoundVolume);
@@ -1130,7 +1134,7 @@ namespace MyInventory.Model.Assets
             {
                 // there is a difference between not writing this element at all and
                 // writing an empty one.
-                writer.WriteElementString("SculptTexture", string.Empty);
+                writer.WriteValue("SculptTexture", UUID.Zero);
                 writer.WriteValue("SculptType", 0);
                 writer.WriteValue("SculptData", string.Empty);
             }
@@ -1141,24 +1145,24 @@ namespace MyInventory.Model.Assets
             writer.WriteValue("ProfileCurve", shape.profileCurve);
             writer.WriteValue("TextureEntry", textures.GetBytes());
             writer.WriteValue("ExtraParams", extraParams);
-            writer.WriteValue("PathBegin", shape.PathBegin);
+            writer.WriteValue("PathBegin", Primitive.PackBeginCut(shape.PathBegin));
             writer.WriteValue("PathCurve", (int)shape.PathCurve);
-            writer.WriteValue("PathEnd", shape.PathEnd);
-            writer.WriteValue("PathRadiusOffset", shape.PathRadiusOffset);
-            writer.WriteValue("PathRevolutions", shape.PathRevolutions);
-            writer.WriteValue("PathScaleX", shape.PathScaleX);
-            writer.WriteValue("PathScaleY", shape.PathScaleY);
-            writer.WriteValue("PathShearX", shape.PathShearX);
-            writer.WriteValue("PathShearY", shape.PathShearY);
-            writer.WriteValue("PathSkew", shape.PathSkew);
-            writer.WriteValue("PathTaperX", shape.PathTaperX);
-            writer.WriteValue("PathTaperY", shape.PathTaperY);
-            writer.WriteValue("PathTwist", shape.PathTwist);
-            writer.WriteValue("PathTwistBegin", shape.PathTwistBegin);
+            writer.WriteValue("PathEnd", Primitive.PackEndCut(shape.PathEnd));
+            writer.WriteValue("PathRadiusOffset", Primitive.PackPathTwist(shape.PathRadiusOffset));
+            writer.WriteValue("PathRevolutions", Primitive.PackPathRevolutions(shape.PathRevolutions));
+            writer.WriteValue("PathScaleX", Primitive.PackPathScale(shape.PathScaleX));
+            writer.WriteValue("PathScaleY", Primitive.PackPathScale(shape.PathScaleY));
+            writer.WriteValue("PathShearX", (byte)Primitive.PackPathShear(shape.PathShearX));
+            writer.WriteValue("PathShearY", (byte)Primitive.PackPathShear(shape.PathShearY));
+            writer.WriteValue("PathSkew", Primitive.PackPathTwist(shape.PathSkew));
+            writer.WriteValue("PathTaperX", Primitive.PackPathTaper(shape.PathTaperX));
+            writer.WriteValue("PathTaperY", Primitive.PackPathTaper(shape.PathTaperY));
+            writer.WriteValue("PathTwist", Primitive.PackPathTwist(shape.PathTwist));
+            writer.WriteValue("PathTwistBegin", Primitive.PackPathTwist(shape.PathTwistBegin));
             writer.WriteValue("PCode", (int)shape.PCode);
-            writer.WriteValue("ProfileBegin", shape.ProfileBegin);
-            writer.WriteValue("ProfileEnd", shape.ProfileEnd);
-            writer.WriteValue("ProfileHollow", shape.ProfileHollow);
+            writer.WriteValue("ProfileBegin", Primitive.PackBeginCut(shape.ProfileBegin));
+            writer.WriteValue("ProfileEnd", Primitive.PackEndCut(shape.ProfileEnd));
+            writer.WriteValue("ProfileHollow", Primitive.PackProfileHollow(shape.ProfileHollow));
             writer.WriteValue("State", shape.State);
 
             writer.WriteValue("ProfileShape", ((ProfileShape)shape.ProfileCurve).ToString());
