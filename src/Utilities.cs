@@ -58,7 +58,10 @@ namespace MyInventory
             InventoryItem item = null;
             if (taskId != Guid.Empty)
             {
-                var prim = client.Network.CurrentSim.ObjectsPrimitives.Values.FirstOrDefault(p => p.ID.Guid == taskId);
+                var prims = client.Network.CurrentSim.ObjectsPrimitives;
+                Primitive prim;
+                lock (prims)
+                    prim = prims.Values.FirstOrDefault(p => p.ID.Guid == taskId);
                 var contents = prim != null ? client.Inventory.GetTaskInventory(prim.ID, prim.LocalID) : null;
                 if (contents != null)
                     item = contents.OfType<InventoryItem>().FirstOrDefault(i => i.UUID.Guid == itemId);

@@ -16,6 +16,7 @@ namespace MyInventory.UI.Infrastructure
             {
                 if (!Subscribers.TryGetValue(typeof(T), out eventSubscribers))
                     return;
+                eventSubscribers = new List<Action<object>>(eventSubscribers);
             }
 
             foreach (var subscriber in eventSubscribers)

@@ -109,10 +109,7 @@ namespace GridServer
             return new XElement("gridinfo",
                 new XElement("gridnick", "local"),
                 new XElement("gridname", "Local grid stand-in (port " + Port + ")"),
-                new XElement("platform", "OpenSim"),
-                new XElement("login", string.Format("http://localhost:{0}/", Port)),
-                new XElement("inventory", string.Format("http://localhost:{0}/xinventory", Port)),
-                new XElement("assets", string.Format("http://localhost:{0}/assets", Port)));
+                new XElement("login", string.Format("http://localhost:{0}/", Port)));
         }
 
         // POST /login: first, last, passwd (plain or "$1$" + MD5 hex)
@@ -122,12 +119,9 @@ namespace GridServer
             if (user == null || !user.CheckPassword(form["passwd"]))
                 return new XElement("LoginResponse",
                     new XElement("login", "false"),
-                    new XElement("reason", "key"),
                     new XElement("message", "Could not authenticate your avatar. Please check your username and password."));
             return new XElement("LoginResponse",
                 new XElement("login", "true"),
-                new XElement("first_name", user.FirstName),
-                new XElement("last_name", user.LastName),
                 new XElement("agent_id", user.AgentId),
                 new XElement("inventory_root", user.RootFolderId),
                 new XElement("message", "Welcome to the grid stand-in"));

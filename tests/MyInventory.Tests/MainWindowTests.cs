@@ -53,7 +53,6 @@ namespace MyInventory.Tests
             var couchDb = TestDatabase.Create();
             var iar = ArchiveTests.Import(couchDb);
             var window = new MainWindow(couchDb);
-            var destination = Context.Inventories.GetById(couchDb, MainWindow.DestinationId);
             var stuff = iar.Inventory.GetFolder(ArchiveTests.StuffFolderId);
 
             var root = Ui.Field<Inventory>(window, "mDestination").Root;
@@ -61,7 +60,8 @@ namespace MyInventory.Tests
             Ui.Call(window, "AddLinkToInventory", root, new FolderLink(stuff));
             Ui.Call(window, "OnExit", window, System.EventArgs.Empty);
 
-            var reread = Context.Inventories.GetById(couchDb, MainWindow.DestinationId);
+            var reread = new Inventory(MainWindow.DestinationId); // as stored, not the repository's cached copy
+            reread.Initialize(couchDb);
             var link = reread.Root.Nodes.OfType<FolderLink>().Single();
             link.Realize(couchDb);
             Assert.Equal("Stuff", link.Target.Name);

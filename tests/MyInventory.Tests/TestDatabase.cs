@@ -35,6 +35,9 @@ namespace MyInventory.Tests
         public static ICouchDatabase Create(bool seeded = true)
         {
             Init();
+            // a new database is a new start of the program: the inventories cached from another one go
+            ((System.Collections.IDictionary)typeof(MyInventory.Repositories.Inventory).GetField("mCache",
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).Clear();
             var server = new CouchServer("localhost", 5984);
             string name = "test" + Guid.NewGuid().ToString("N");
             server.CreateDatabase(name);

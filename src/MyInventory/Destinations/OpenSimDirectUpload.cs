@@ -64,7 +64,7 @@ namespace MyInventory.Destinations
                     return;
                 }
 
-                mCouchDb = new CouchServer("localhost", 5984).GetDatabase(Context.GetSetting("Database", "Name", "myinventory"));
+                mCouchDb = account.CouchDb;
                 mOwnerId = account.AvatarId;
                 if (mOwnerId == Guid.Empty)
                 {
@@ -181,19 +181,15 @@ namespace MyInventory.Destinations
                 if (!item.IsLink)
                     UploadAsset(item.AssetId, item.Name, item.Description, item.CreatorId);
 
+                // the avatar's copy of the item, with an id of its own
                 Item copy = item.Clone();
+                copy.Id = Guid.NewGuid();
                 copy.ParentId = folderId;
                 copy.OwnerId = mOwnerId;
                 if (!CallInventoryForResult("ADDITEM", copy.ToOpenSimXInventory()))
                 {
-                    // the grid refuses the item's id when another avatar there has it already: the copy gets its own
-                    copy.Id = Guid.NewGuid();
-                    Logger.InfoFormat("The item '{0}' ({1}) is exported as {2}", item.Name, item.Id, copy.Id);
-                    if (!CallInventoryForResult("ADDITEM", copy.ToOpenSimXInventory()))
-                    {
-                        Logger.WarnFormat("The inventory service did not add the item '{0}' ({1})", item.Name, item.Id);
-                        mFailures++;
-                    }
+                    Logger.WarnFormat("The inventory service did not add the item '{0}' ({1})", item.Name, item.Id);
+                    mFailures++;
                 }
             }
             catch (Exception e) when (!(e is WebException))

@@ -335,7 +335,7 @@ namespace MyInventory.UI
                 var accounts = MyInventory.Sources.Grid.Repositories.Accounts.GetAll(this.mCouchDb);
                 foreach (var a in accounts)
                 {
-                    if (a.Inventory.Root != null)
+                    if (a.Inventory != null && a.Inventory.Root != null)
                     {
                         MenuItem dest = new MenuItem(a.FirstName + " " + a.LastName + "@" + a.Grid.Nick);
                         dest.Data.Add("Account", a);
@@ -744,8 +744,7 @@ namespace MyInventory.UI
             string[] filenames = null;
             if (fc.Run() == (int)ResponseType.Accept)
             {
-                filenames = new string[fc.Filenames.Count()];
-                fc.Filenames.CopyTo(filenames, 0);
+                filenames = fc.GetFilenames();
             }
 
             fc.Destroy();

@@ -83,6 +83,14 @@ namespace MyInventory.Sources.Grid
             get { return mInventory; }
         }
 
+        /// <summary>
+        /// The database the account was read from
+        /// </summary>
+        public ICouchDatabase CouchDb
+        {
+            get { return mCouchDb; }
+        }
+
         public void Initialize(ICouchDatabase couchDb)
         {
             mCouchDb = couchDb;
