@@ -9,9 +9,10 @@ top=$(pwd)
 
 install() {
     local need=()
-    for p in mono-complete libgtk2.0-cil-dev libnini-cil-dev libgdiplus xvfb xauth nodejs npm; do
+    for p in mono-complete libgtk2.0-cil-dev libnini-cil-dev libgdiplus xvfb xauth; do
         dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
     done
+    command -v npm >/dev/null || need+=(nodejs npm)
     if [ ${#need[@]} -gt 0 ]; then
         apt-get update -qq
         DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
