@@ -181,6 +181,19 @@ namespace MyInventory.Tests
         }
 
         [Fact]
+        public void AutoConfigureReadsTheGridInfo()
+        {
+            TestDatabase.Init();
+            var dialog = new MyInventory.Sources.Grid.UI.GridEditDialog(TestDatabase.Create(), null);
+            Ui.Field<Gtk.Entry>(dialog, "LoginUrlCtl").Text = "localhost:" + mPort;
+            Ui.Field<Gtk.Button>(dialog, "AutoConfigureCtl").Click();
+
+            Assert.Equal("local", Ui.Field<Gtk.Entry>(dialog, "NickCtl").Text);
+            Assert.Equal("http://localhost:" + mPort + "/", Ui.Field<Gtk.Entry>(dialog, "LoginUrlCtl").Text);
+            dialog.Destroy();
+        }
+
+        [Fact]
         public void WrongPasswordOrSilentGridFailsWithAStatusMessage()
         {
             var couchDb = TestDatabase.Create();

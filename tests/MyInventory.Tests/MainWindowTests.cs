@@ -69,6 +69,34 @@ namespace MyInventory.Tests
         }
 
         [Fact]
+        public void ContextMenuAddsFoldersAndRemovesLinks()
+        {
+            var couchDb = TestDatabase.Create();
+            var iar = ArchiveTests.Import(couchDb);
+            var window = new MainWindow(couchDb);
+            var root = Ui.Field<Inventory>(window, "mDestination").Root;
+            System.Func<Element, string, MenuItem> entry = (e, label) =>
+                ((System.Collections.Generic.IEnumerable<MenuItem>)Ui.Call(window, "GetDestinationInventoryContextMenu", e)).Single(m => ((Label)m.Child).Text == label);
+
+            entry(root, "Add folder").Activate();
+            var added = root.Folders.Single();
+            typeof(MainWindow).GetField("mDropTarget", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(window, added);
+            var kept = new ItemLink(iar.Inventory.FindItems(i => i.Name == "Read Me").Single());
+            var removed = new FolderLink(iar.Inventory.GetFolder(ArchiveTests.StuffFolderId));
+            Ui.Call(window, "AddLinkToInventory", added, kept);
+            Ui.Call(window, "AddLinkToInventory", added, removed);
+            entry(removed, "Remove").Activate();
+            Ui.Call(window, "OnExit", window, System.EventArgs.Empty);
+
+            var reread = new Inventory(MainWindow.DestinationId);
+            reread.Initialize(couchDb);
+            var folder = reread.Root.Folders.Single();
+            Assert.Equal("New folder", folder.Name);
+            Assert.Equal(kept.Id, folder.Nodes.Single().Id);
+            window.Destroy();
+        }
+
+        [Fact]
         public void DoubleClickedTextureAndNotecardOpenTheirDialogs()
         {
             var couchDb = TestDatabase.Create();
