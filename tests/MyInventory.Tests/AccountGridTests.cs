@@ -120,7 +120,7 @@ namespace MyInventory.Tests
                 Assert.True(status.Exported.WaitOne(60000));
                 Assert.Contains("Exported 4 of 4 items", status.Messages.Last());
             }
-            window.Destroy();
+            Ui.Close(window);
             return account;
         }
 

@@ -7,6 +7,9 @@ using Xunit;
 
 namespace MyInventory.Tests
 {
+    /// <summary>
+    /// The windows are closed, not destroyed: a main window stays subscribed to the status events that later tests publish
+    /// </summary>
     public class MainWindowTests
     {
         [Fact]
@@ -20,7 +23,7 @@ namespace MyInventory.Tests
             Assert.Equal(new[] { "Casey Marsh@robin", "Robin Hale@robin" }, sources.Select(s => s.Name).OrderBy(n => n));
             var destination = Ui.Rows(Ui.Field<TreeView>(window, "DestinationInventoryTree").Model).Cast<Element>();
             Assert.Equal("My inventory", destination.Single().Name);
-            window.Destroy();
+            Ui.Close(window);
         }
 
         [Fact]
@@ -44,7 +47,7 @@ namespace MyInventory.Tests
             tree.CollapseRow(stuffPath);
             Ui.Pump();
             Assert.Empty(Ui.Rows(tree.Model, Ui.Find(tree.Model, box)));
-            window.Destroy();
+            Ui.Close(window);
         }
 
         [Fact]
@@ -65,7 +68,7 @@ namespace MyInventory.Tests
             var link = reread.Root.Nodes.OfType<FolderLink>().Single();
             link.Realize(couchDb);
             Assert.Equal("Stuff", link.Target.Name);
-            window.Destroy();
+            Ui.Close(window);
         }
 
         [Fact]
@@ -93,7 +96,7 @@ namespace MyInventory.Tests
             var folder = reread.Root.Folders.Single();
             Assert.Equal("New folder", folder.Name);
             Assert.Equal(kept.Id, folder.Nodes.Single().Id);
-            window.Destroy();
+            Ui.Close(window);
         }
 
         [Fact]
@@ -121,7 +124,7 @@ namespace MyInventory.Tests
             Assert.Contains("Hello from the sample notecard.", Ui.Field<TextView>(notecard, "Textview").Buffer.Text);
             texture.Destroy();
             notecard.Destroy();
-            window.Destroy();
+            Ui.Close(window);
         }
     }
 }

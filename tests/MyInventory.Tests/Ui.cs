@@ -56,6 +56,18 @@ namespace MyInventory.Tests
             return found;
         }
 
+        /// <summary>
+        /// Closes a main window for the next test: its stores stop following the events that later tests publish
+        /// </summary>
+        public static void Close(MyInventory.UI.MainWindow window)
+        {
+            window.Hide();
+            foreach (var view in new[] { "SourceList", "SourceInventoryTree", "DestinationInventoryTree" })
+                Field<TreeView>(window, view).Model = null;
+            foreach (var store in new[] { "mSourceStore", "mSourceInventoryStore", "mDestinationInventoryStore" })
+                Field<System.IDisposable>(window, store).Dispose();
+        }
+
         public static void Pump()
         {
             while (Application.EventsPending())
