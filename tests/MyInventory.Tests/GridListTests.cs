@@ -51,12 +51,27 @@ namespace MyInventory.Tests
         {
             var couchDb = TestDatabase.Create();
             var dialog = new GridListDlg(couchDb);
-            var listed = Ui.Rows(Ui.Field<TreeView>(dialog, "GridListCtl").Model).Cast<Grid>().ToList();
+            var gridList = Ui.Field<TreeView>(dialog, "GridListCtl");
+            var listed = Ui.Rows(gridList.Model).Cast<Grid>().ToList();
+
+            // "local" is given an account while the grid list is open: New account, fill in, OK
+            gridList.SetCursor(gridList.Model.GetPath(Ui.Find(gridList.Model, listed.Single(g => g.Nick == "local"))), null, false);
+            GLib.Idle.Add(() =>
+            {
+                var manager = Window.ListToplevels().OfType<AccountManager>().Single();
+                Ui.Field<Entry>(manager, "FirstNameCtl").Text = "Zed";
+                Ui.Field<Entry>(manager, "LastNameCtl").Text = "Zero";
+                Ui.Field<Button>(manager, "buttonOk").Click();
+                return false;
+            });
+            Ui.Field<Button>(dialog, "NewAccountCtl").Click();
 
             Ui.Call(dialog, "DeleteGrid", listed.Single(g => g.Nick == "robin"));
+            Ui.Call(dialog, "DeleteGrid", listed.Single(g => g.Nick == "local"));
             Ui.Call(dialog, "DeleteGrid", listed.Single(g => g.Nick == "osgrid"));
 
             Assert.NotNull(Grids.GetByNick(couchDb, "robin"));
+            Assert.NotNull(Grids.GetByNick(couchDb, "local"));
             Assert.Null(Grids.GetByNick(couchDb, "osgrid"));
             dialog.Destroy();
         }

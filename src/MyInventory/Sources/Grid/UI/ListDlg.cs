@@ -515,6 +515,10 @@ namespace MyInventory.Sources.Grid.UI
             var detailsDialog = new AccountManager(mCouchDb, account, this.mSelectedGrid);
             detailsDialog.Run();
             detailsDialog.Destroy();
+
+            // Keep the grid's accounts and its row in the grid list in step
+            mAccountList.ShowAccounts(this.mSelectedGrid);
+            GridListCtl.QueueDraw();
         }
 
         /// <summary>
@@ -530,6 +534,10 @@ namespace MyInventory.Sources.Grid.UI
 
             // Publish delete event
             EventPublisher.Publish(new SourceDeletedEvent(account), this);
+
+            // Keep the grid's accounts and its row in the grid list in step
+            mAccountList.ShowAccounts(this.mSelectedGrid);
+            GridListCtl.QueueDraw();
         }
 
         #endregion
