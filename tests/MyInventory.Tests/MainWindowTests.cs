@@ -40,6 +40,8 @@ namespace MyInventory.Tests
 
             tree.ExpandToPath(stuffPath);
             Ui.Pump();
+            Ui.Call(window, "SetupDisplayOfItemAssets", new ItemLink(box)); // as a link to it shown in "My inventory" does
+            Ui.Pump();
             var boxRows = Ui.Rows(tree.Model, Ui.Find(tree.Model, box));
             var boxAsset = Assert.IsType<ObjectAsset>(boxRows.Single());
             Assert.Equal("Sample Box", Ui.Rows(tree.Model, Ui.Find(tree.Model, boxAsset)).Cast<Prim>().Single().Name);

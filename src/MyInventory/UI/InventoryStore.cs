@@ -478,6 +478,7 @@ namespace MyInventory.UI
 
                         if (linkedItem.AssetLink.Asset != null)
                         {
+                            RemoveChildren(item);
                             AppendAsset(item, linkedItem.AssetLink.Asset);
                         }
                         else
@@ -490,6 +491,7 @@ namespace MyInventory.UI
                 {
                     if (item.AssetLink.Asset != null)
                     {
+                        RemoveChildren(item);
                         AppendAsset(item, item.AssetLink.Asset);
                     }
                     else
