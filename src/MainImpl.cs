@@ -250,7 +250,7 @@ namespace MyInventory
 
 		public static int GetSetting(string group, string name, int defaultValue) 
 		{
-			int? returnValue = 0;
+			int? returnValue = null;
 			
 			if (mCmdLineSettings.Configs[group] != null)
 			{
@@ -306,7 +306,7 @@ namespace MyInventory
 
 		public static bool GetSetting(string group, string name, bool defaultValue)
 		{
-			bool? returnValue = false;
+			bool? returnValue = null;
 			
 			if (mCmdLineSettings.Configs[group] != null)
 			{

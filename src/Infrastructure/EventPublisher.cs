@@ -7,6 +7,7 @@ namespace MyInventory.UI.Infrastructure
     {
         private static readonly IDictionary<Type, List<Action<object>>> Subscribers =
             new Dictionary<Type, List<Action<object>>>();
+        private static readonly IDictionary<Action<object>, object> Targets = new Dictionary<Action<object>, object>();
 
         public static void Publish<T>(T eventToPublish, object publishedBy)
         {
@@ -16,14 +17,11 @@ namespace MyInventory.UI.Infrastructure
             {
                 if (!Subscribers.TryGetValue(typeof(T), out eventSubscribers))
                     return;
-                eventSubscribers = new List<Action<object>>(eventSubscribers);
+                eventSubscribers = eventSubscribers.FindAll(subscriber => Targets[subscriber] != publishedBy);
             }
 
             foreach (var subscriber in eventSubscribers)
             {
-                if (subscriber.Target == publishedBy)
-                    continue;
-
                 subscriber(eventToPublish);
             }
         }
@@ -43,6 +41,7 @@ namespace MyInventory.UI.Infrastructure
                 ((ISubscriber)action.Target).Disposed += () => Unregister<T>(objectAction);
 
                 actions.Add(objectAction);
+                Targets[objectAction] = action.Target;
             }
         }
 
@@ -55,6 +54,7 @@ namespace MyInventory.UI.Infrastructure
                     return;
 
                 actions.Remove(action);
+                Targets.Remove(action);
             }
         }
     }

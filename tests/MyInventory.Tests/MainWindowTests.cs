@@ -91,6 +91,9 @@ namespace MyInventory.Tests
             Ui.Call(window, "AddLinkToInventory", added, kept);
             Ui.Call(window, "AddLinkToInventory", added, removed);
             entry(removed, "Remove").Activate();
+            entry(root, "Add folder").Activate();
+            entry(root.Folders.Last(), "Remove").Activate();
+            Assert.Same(added, root.Folders.Single());
             Ui.Call(window, "OnExit", window, System.EventArgs.Empty);
 
             var reread = new Inventory(MainWindow.DestinationId);

@@ -247,12 +247,12 @@ namespace MyInventory.Model
             this.Name = root.Element("Name").Value;
 
             this.Id = new Guid(root.Element("ID").Value);
+            this.AssetType = (AssetType)Int32.Parse(root.Element("AssetType").Value);
             this.InventoryType = (InventoryType)Int32.Parse(root.Element("InvType").Value);  // Yes this is correct
             this.CreatorId = root.Element("CreatorUUID").Value;
             this.CreationDate = Utils.UnixTimeToDateTime(Int32.Parse(root.Element("CreationDate").Value));
             this.OwnerId = new Guid(root.Element("Owner").Value);
             this.Description = root.Element("Description").Value;
-            this.AssetType = (AssetType)Int32.Parse(root.Element("AssetType").Value);
             this.AssetId = new Guid(root.Element("AssetID").Value);
             this.SaleType = (SaleType)byte.Parse(root.Element("SaleType").Value);
             this.SalePrice = Int32.Parse(root.Element("SalePrice").Value);
@@ -275,7 +275,7 @@ namespace MyInventory.Model
         {
             Name = gridItem.Name;
             Id = gridItem.UUID.Guid;
-            if (gridItem.AssetUUID != UUID.Zero)
+            if (gridItem.AssetUUID != UUID.Zero || AssetLink == null)
                 AssetId = gridItem.AssetUUID.Guid;
             AssetType = gridItem.AssetType;
             InventoryType = gridItem.InventoryType;
@@ -402,6 +402,8 @@ namespace MyInventory.Model
         public virtual Item Clone()
         {
             Item ret = (Item)this.MemberwiseClone();
+            if (AssetLink != null)
+                ret.AssetLink = (AssetReference)AssetLink.Clone();
             return ret;
         }
 

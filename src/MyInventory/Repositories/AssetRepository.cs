@@ -64,7 +64,7 @@ namespace MyInventory.Repositories
 		
 		public void Delete(ICouchDatabase couchDb, Guid assetId)
 		{
-			couchDb.DeleteDocument(assetId.ToString(), String.Empty);
+			couchDb.DeleteDocument(assetId.ToString(), couchDb.GetDocument(assetId.ToString()).Rev);
 		}
 		
 		public Model.Asset GetByAssetId (ICouchDatabase couchDb, Guid assetId)

@@ -12,7 +12,7 @@ namespace MyInventory.Repositories
 		
 		public void Save(ICouchDatabase couchDb, Model.ByteStream b)
 		{
-			if (!couchDb.HasDocument(b.Id as string))
+			if (!couchDb.HasDocument(b.Id as string) || b.Rev != null)
 			{
 				((ICouchDatabase)couchDb).SaveDocument(b);
 			}
@@ -31,6 +31,7 @@ namespace MyInventory.Repositories
 		public void Delete(ICouchDatabase couchDb, Model.ByteStream b)
 		{
 			couchDb.DeleteDocument(b.Id, b.Rev);
+			mByteStreamCache.Remove(b.Id);
 		}
 		
 		public Model.ByteStream GetById (ICouchDatabase couchDb, string id)

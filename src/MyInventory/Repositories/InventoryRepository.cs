@@ -64,6 +64,7 @@ namespace MyInventory.Repositories
         public void Delete(ICouchDatabase couchDb, Model.Inventory inventory)
         {
             couchDb.DeleteDocument(inventory);
+            mCache.Remove(inventory.Id);
         }
 
         public void Delete(ICouchDatabase couchDb, InventoryNode node)
@@ -91,6 +92,10 @@ namespace MyInventory.Repositories
 			catch (CouchConflictException)
 			{
 				System.Console.WriteLine("Conflict 1 " + item.Name);
+				if (!overwriteExisting)
+					throw;
+				((ICouchDocument)item).Rev = couchDb.GetDocument(item.Id.ToString()).Rev;
+				couchDb.SaveDocument(item);
 			}
 		}
 		

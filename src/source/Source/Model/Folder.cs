@@ -475,7 +475,7 @@ namespace MyInventory.Model
                     break;
 
                 case AssetType.TrashFolder:
-                    this.CurrentIcon = Element.GetIcon(Element.StockIcons.TextureFolder);
+                    this.CurrentIcon = Element.GetIcon(Element.StockIcons.TrashFolder);
                     break;
 
                 case AssetType.CurrentOutfitFolder:

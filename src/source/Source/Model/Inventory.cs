@@ -47,8 +47,14 @@ namespace MyInventory.Model
             Realize(couchDb);
         }
 
+        /// <summary>
+        /// Saves the inventory record and its dirty nodes; a node that fails does not keep the others
+        /// from being saved, and the last failure is thrown once all were tried
+        /// </summary>
         public void Persist()
         {
+            Exception failure = null;
+
             try
             {
                 if (IsDirty)
@@ -56,28 +62,33 @@ namespace MyInventory.Model
                     Context.Inventories.Save(mCouchDb, this);
                 }
             }
-            catch
+            catch (Exception e)
             {                
                 Console.WriteLine("Hit");
+                failure = e;
             }
 
             InventoryNode node = null;
 
-            try
-            {                
-                foreach (var item in mNodeLookupTable.Values)
-                {
+            foreach (var item in mNodeLookupTable.Values)
+            {
+                try
+                {                
                     node = item;
                     if (item.IsDirty)
                     {
                         Context.Inventories.Save(mCouchDb, item);
                     }
-                }                                
-            }
-            catch
-            {
-                Console.WriteLine("Hit:" + node.Name);
-            }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Hit:" + node.Name);
+                    failure = e;
+                }
+            }                                
+
+            if (failure != null)
+                throw failure;
         }        
 
         public void Rebuild()
@@ -158,8 +169,17 @@ namespace MyInventory.Model
                     var folder = (Folder) node;
                     if (folder.ParentId != Guid.Empty)
                     {
-                        folder.Parent = (Folder) mNodeLookupTable[folder.ParentId];
-                        folder.Parent.AddChild(folder);
+                        if (mNodeLookupTable.ContainsKey(folder.ParentId))
+                        {
+                            folder.Parent = (Folder) mNodeLookupTable[folder.ParentId];
+                            folder.Parent.AddChild(folder);
+                        }
+                        else
+                        {
+                            Logger.WarnFormat("The folder '{0}' appears to be fatherless, it is being deleted", folder.Name);
+                            Context.Inventories.Delete(couchDb, folder);
+                            deadLinks.Add(folder.Id);
+                        }
                     }
                     else
                     {
@@ -178,6 +198,7 @@ namespace MyInventory.Model
                     {
                         Logger.WarnFormat("The item '{0}' appears to be fatherless, it is being deleted", item.Name);
                         Context.Inventories.Delete(couchDb, item);
+                        deadLinks.Add(item.Id);
                     }
                 }
                 else if (node is Link)
@@ -200,7 +221,7 @@ namespace MyInventory.Model
                 }
             }
 
-            // Clean up dead links
+            // Clean up dead links and fatherless nodes
             foreach (var link in deadLinks)
             {
                 mNodeLookupTable.Remove(link);
@@ -251,7 +272,7 @@ namespace MyInventory.Model
         public void RemoveFolder(Folder folder)
         {
             // first remove the sub folders
-            foreach (var node in folder.Nodes)
+            foreach (var node in folder.Nodes.ToList())
             {
                 if (node is Folder)
                 {
@@ -266,6 +287,8 @@ namespace MyInventory.Model
 
             // then remove the folder itself
             mNodeLookupTable.Remove(folder.Id);
+            if (folder.Parent != null)
+                folder.Parent.RemoveChild(folder);
 
             Context.Inventories.Delete(mCouchDb, folder);
         }

@@ -58,7 +58,7 @@ namespace MyInventory.Model
 		{
 			var retVal = (TextureReference)(MemberwiseClone ());
 			if(Asset != null)
-				Asset = (TextureAsset) Asset.Clone();
+				retVal.Asset = (TextureAsset) Asset.Clone();
 			return retVal;
 		}
 	}
