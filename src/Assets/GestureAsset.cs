@@ -62,10 +62,10 @@ namespace MyInventory.Model.Assets
 						if (step.AnimationStart)
 						{
 							var subItem = Factory(OpenMetaverse.AssetType.Animation, step.ID.Guid);
-							subItem.Name = step.Name;
 							
 							if (subItem != null)
 							{
+								subItem.Name = step.Name;
 								task.AddAssetToQueue(subItem, sa => AddSubAsset(sa));
 							}
 						}
@@ -75,10 +75,10 @@ namespace MyInventory.Model.Assets
 					case GestureStepType.Sound:
 						var soundStep = (GestureStepSound)sequenceItem;
 						var subSoundItem = Factory(OpenMetaverse.AssetType.Sound, soundStep.ID.Guid);
-						subSoundItem.Name = soundStep.Name;
 						
 						if (subSoundItem != null)
 						{
+							subSoundItem.Name = soundStep.Name;
 							task.AddAssetToQueue(subSoundItem, sa => AddSubAsset(sa));
 						}
 						break;
@@ -111,9 +111,9 @@ namespace MyInventory.Model.Assets
 				if (subAssetReference.Reference != Guid.Empty)
 				{
 					var subAssetName = AssignNameToAsset(subAssetReference.Asset.Name, task.Item);
-					var item = subAssetReference.Asset.Upload(client, task, subAssetName).FirstOrDefault();
+					var item = (subAssetReference.Asset.Upload(client, task, subAssetName) ?? new List<Item>()).FirstOrDefault();
 					
-					if (!mapping.ContainsKey(subAssetReference.Asset.AssetId))
+					if (item != null && !mapping.ContainsKey(subAssetReference.Asset.AssetId))
 					{
 						mapping.Add(subAssetReference.Asset.AssetId, item.AssetId);
 					}
@@ -136,11 +136,13 @@ namespace MyInventory.Model.Assets
 				{
 				case GestureStepType.Animation:
 					var animationStep = (GestureStepAnimation)step;
-					animationStep.ID = mapping[animationStep.ID.Guid].ToUUID();
+					if (mapping.ContainsKey(animationStep.ID.Guid))
+						animationStep.ID = mapping[animationStep.ID.Guid].ToUUID();
 					break;
 				case GestureStepType.Sound:
 					var soundStep = (GestureStepSound)step;
-					soundStep.ID = mapping[soundStep.ID.Guid].ToUUID();
+					if (mapping.ContainsKey(soundStep.ID.Guid))
+						soundStep.ID = mapping[soundStep.ID.Guid].ToUUID();
 					break;
 				}
 			}
@@ -154,13 +156,26 @@ namespace MyInventory.Model.Assets
 			
 			if (!mShouldUseUDP)
 			{
+				InventoryItem createdItem = null;
 				try
 				{
 					Item newItem = null;
 				
 					var assetUploaded = new AutoResetEvent(false);
 					
-					client.Inventory.RequestUploadGestureAsset(assetToUpload.Data, task.Item.Id.ToUUID(), (success, status, itemID, assetID) =>
+					client.Inventory.RequestCreateItem(task.Destination.Id.ToUUID(), assignedName, task.Item.Description, AssetType, UUID.Zero, task.Item.InventoryType, task.Item.Permissions.NextOwnerMask, (created, item) =>
+					{
+						createdItem = item;
+						assetUploaded.Set();
+					});
+					
+					if (!assetUploaded.WaitOne(30000, false) || createdItem == null)
+					{
+						Element.Logger.WarnFormat("Failed to upload gesture '{0}'", task.Item.Name);
+						return new List<Item> { newItem };
+					}
+					
+					client.Inventory.RequestUploadGestureAsset(assetToUpload.Data, createdItem.UUID, (success, status, itemID, assetID) =>
 					{
 						if (success)
 						{
@@ -182,6 +197,8 @@ namespace MyInventory.Model.Assets
 				{
 					if (ex.Message == "UpdateGestureAgentInventory capability is not currently available")
 					{
+						if (createdItem != null)
+							Utilities.HardDeleteItem(client, createdItem.UUID.Guid);
 						mShouldUseUDP = true;
 						return UploadViaUdp(client, task, assetToUpload, assignedName);
 					}
@@ -200,7 +217,8 @@ namespace MyInventory.Model.Assets
 		private IEnumerable<Item> UploadViaUdp(GridClient client, ItemAssetUploadTask task, Asset assetToUpload, string name)
 		{
 			var item = Utilities.UploadAssetViaUdp(client, task.Destination, task.Item, assetToUpload);
-			task.Destination.AddChild(item);
+			if (item != null)
+				task.Destination.AddChild(item);
 			
 			return new List<Item> { item };
 		}
