@@ -54,9 +54,9 @@ namespace MyInventory.Model.Assets
 					{
 						task.AddAssetToQueue(asset, sa => AddSubAsset(sa));
 					}
-					
-					task.CompleteDownload(inheritedPermissions);
 				}
+				
+				task.CompleteDownload(inheritedPermissions);
 			}
 			
 			return null;
