@@ -73,9 +73,8 @@ namespace MyInventory.Model.Assets
 				if (e.Item.UUID.Guid == newItemId)
 				{
 					newItem = new Item(task.Destination, e.Item);
+					itemReceived.Set();
 				}
-				
-				itemReceived.Set();
 			};
 			
 			client.Inventory.ItemReceived += itemReceivedHandler;
