@@ -118,7 +118,7 @@ namespace MyInventory.Model.Assets
 				}
 			};
 
-			client.Inventory.RequestCreateItem(task.Destination.Id.ToUUID(), task.Item.Name, task.Item.Description, AssetType, UUID.Zero, task.Item.InventoryType, PermissionMask.All, itemCreationCallback);
+			client.Inventory.RequestCreateItem(task.Destination.Id.ToUUID(), AssignNameToAsset(name, task.Item), task.Item.Description, AssetType, UUID.Zero, task.Item.InventoryType, PermissionMask.All, itemCreationCallback);
 			
 			if (!uploadCompleted.WaitOne(10000, false))
 			{
