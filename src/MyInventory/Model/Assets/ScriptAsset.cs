@@ -80,7 +80,8 @@ namespace MyInventory.Model.Assets
             InventoryManager.ScriptUpdatedCallback scriptUpdate = delegate(bool uploadSuccess, string uploadStatus,
                 bool compileSuccess, List<string> compileMessages, UUID itemid, UUID assetid)
                 {
-                    newItem = new Item(task.Destination, client.Inventory.Store[itemid] as InventoryItem);
+                    if (uploadSuccess)
+                        newItem = new Item(task.Destination, client.Inventory.Store[itemid] as InventoryItem);
                     uploadCompleted.Set();
                 };
 
