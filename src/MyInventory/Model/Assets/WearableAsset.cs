@@ -42,8 +42,8 @@ namespace MyInventory.Model.Assets
 
                     if (subAssetRef.Asset != null)
                     {
-                        IEnumerable<Item> results = subAssetRef.Asset.Upload(client, task, assetName);
-                        if (!textureMapping.ContainsKey(subAssetRef.Reference))
+                        IEnumerable<Item> results = subAssetRef.Asset.Upload(client, task, assetName) ?? new List<Item>();
+                        if (results.Any() && !textureMapping.ContainsKey(subAssetRef.Reference))
                         {
                             textureMapping.Add(subAssetRef.Reference, results.First().AssetId);
                         }
@@ -65,8 +65,11 @@ namespace MyInventory.Model.Assets
             }
             clClone.Encode();
 
-            Item cl = Utilities.UploadAssetViaUdp(client, task.Destination, task.Item, this);
-            task.Destination.AddChild(cl);
+            Asset assetToUpload = (Asset)Clone();
+            assetToUpload.Data = clClone.AssetData;
+            Item cl = Utilities.UploadAssetViaUdp(client, task.Destination, task.Item, assetToUpload);
+            if (cl != null)
+                task.Destination.AddChild(cl);
             subItems.Add(cl);
             return subItems;
         }
