@@ -320,9 +320,10 @@ namespace MyInventory.Model.Assets
                     OmvPrimitive.Scale,
                     OmvPrimitive.Rotation);
 
-                if (!primCreated.WaitOne(30 * 1000, false))
-                    Logger.Warn("Timeout waiting for prim creation");
+                bool created = primCreated.WaitOne(30 * 1000, false);
                 client.Objects.ObjectUpdate -= handler;
+                if (!created)
+                    throw new GridConnectionException("Timeout waiting for prim creation");
             }
 
             if (TaskFolder != null)
@@ -525,10 +526,10 @@ namespace MyInventory.Model.Assets
             writer.WriteValue(this.ScriptAccessPin);
 
             writer.WritePropertyName("SitTargetPosition");
-            writer.WriteValue(this.ScriptAccessPin);
+            writer.WriteValue(this.SitTargetPosition);
 
             writer.WritePropertyName("SitTargetOrientation");
-            writer.WriteValue(this.ScriptAccessPin);
+            writer.WriteValue(this.SitTargetOrientation);
 
             writer.WritePropertyName("CollisionSound");
             writer.WriteValue(this.CollisionSound);
@@ -591,6 +592,7 @@ namespace MyInventory.Model.Assets
                 }
             }
             
+            Textures.Clear();
             foreach (Primitive.TextureEntryFace face in p.Textures.FaceTextures)
             {
                 if (face != null)
@@ -1215,6 +1217,7 @@ namespace MyInventory.Model.Assets
             if (p.Textures != null)
             {
                 this.DefaultTexture = new TextureReference(p.Textures.DefaultTexture.TextureID.Guid);
+                this.Textures.Clear();
                 foreach (Primitive.TextureEntryFace face in p.Textures.FaceTextures)
                 {
                     if (face != null)
