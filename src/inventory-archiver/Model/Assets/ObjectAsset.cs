@@ -81,7 +81,7 @@ namespace MyInventory.Model.Assets
             try {
                 if(task.Item.Parent.Type == Folder.FolderType.Task) {
                     var perms = task.Item.Permissions;
-                    if(!perms.OwnerMask.HasFlag(PermissionMask.Copy)) {
+                    if(perms.OwnerMask.HasFlag(PermissionMask.Copy)) {
                         modifiedItem.Id = Utilities.MoveItemFromTaskInventoryToAgentFolder(client,
                             task.Item.Parent.OwnerLocalId, task.Item.Id, task.WorkFolder.Id);
                         modifiedItem.Parent = task.WorkFolder;
