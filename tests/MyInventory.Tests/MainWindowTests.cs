@@ -91,6 +91,9 @@ namespace MyInventory.Tests
             Ui.Call(window, "AddLinkToInventory", added, kept);
             Ui.Call(window, "AddLinkToInventory", added, removed);
             entry(removed, "Remove").Activate();
+            Ui.Call(window, "SourceSelected", iar);
+            Ui.Field<TreeView>(window, "SourceInventoryTree").ExpandAll(); // updates the items the removed link showed
+            Ui.Pump();
             Ui.Call(window, "OnExit", window, System.EventArgs.Empty);
 
             var reread = new Inventory(MainWindow.DestinationId);

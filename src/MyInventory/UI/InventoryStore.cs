@@ -424,6 +424,39 @@ namespace MyInventory.UI
 		}
 
 		/// <summary>
+		/// Removes a row, and takes it and the rows below it out of the ElementViewMap
+		/// </summary>
+		public new bool Remove(ref TreeIter iter)
+		{
+			Forget(iter);
+
+			return base.Remove(ref iter);
+		}
+
+		private void Forget(TreeIter iter)
+		{
+			TreeIter childIter;
+
+			if (this.IterChildren(out childIter, iter))
+			{
+				do
+				{
+					Forget(childIter);
+				}
+				while (this.IterNext(ref childIter));
+			}
+
+			Element element = (Element)this.GetValue(iter, 0);
+			ElementKey key = new ElementKey(element.GetType(), element.Id);
+
+			// an element shown in several places keeps the row it was last given
+			if (ElementViewMap.ContainsKey(key) && ElementViewMap[key].UserData == iter.UserData)
+			{
+				ElementViewMap.Remove(key);
+			}
+		}
+
+		/// <summary>
 		/// Nodes should all belong to the same parent
 		/// </summary>
 		protected void RemoveNodes(IEnumerable<Element> nodes)
