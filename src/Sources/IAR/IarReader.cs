@@ -19,21 +19,29 @@ namespace MyInventory.Sources.Iar
         {
             //Open necessary sub-stream
             mFile = new FileStream(filepath, FileMode.Open, FileAccess.Read);
-            if(System.IO.Path.GetExtension(filepath) == ".zip")
+            try
             {
-                mGZip = new System.IO.Compression.GZipStream(FindIarStreamInZipfile(mFile), System.IO.Compression.CompressionMode.Decompress);
+                if(System.IO.Path.GetExtension(filepath) == ".zip")
+                {
+                    mGZip = new System.IO.Compression.GZipStream(FindIarStreamInZipfile(mFile), System.IO.Compression.CompressionMode.Decompress);
+                }
+                else
+                {
+                    //See SocialMetaverse/iar-v1.1 for details of IAR files
+                    mGZip = new System.IO.Compression.GZipStream(mFile, System.IO.Compression.CompressionMode.Decompress);
+                }
+                    //    ^---assumes .iar compressed with gzip, any other formats supported?
+                //Get first Entry
+                mTar = new TarInputStream(mGZip);
+                mCurrentTarEntry = mTar.GetNextEntry();
+                //Parse header
+                this.ReadHeader();
             }
-            else
+            catch
             {
-                //See SocialMetaverse/iar-v1.1 for details of IAR files
-                mGZip = new System.IO.Compression.GZipStream(mFile, System.IO.Compression.CompressionMode.Decompress);
+                mFile.Close();
+                throw;
             }
-                //    ^---assumes .iar compressed with gzip, any other formats supported?
-            //Get first Entry
-            mTar = new TarInputStream(mGZip);
-            mCurrentTarEntry = mTar.GetNextEntry();
-            //Parse header
-            this.ReadHeader();
         }
 
         //Search for a file with of name %*_inventory.iar% in archive
@@ -59,7 +67,7 @@ namespace MyInventory.Sources.Iar
                 }
             }
             //No Iar file found
-            return null; 
+            throw new IarException("No inventory archive found in zip file");
         }
 
         public static int EntryCount(string filepath)
@@ -87,6 +95,8 @@ namespace MyInventory.Sources.Iar
                 }
                 current = tar.GetNextEntry();
             }
+            gzip.Close();
+            file.Close();
             return entryCount;
         }
 
@@ -138,6 +148,9 @@ namespace MyInventory.Sources.Iar
                 data = ReadEntry();
             }
 
+            FolderType = FolderType.None;
+            AssetType = OpenMetaverseTypes.AssetType.Unknown;
+            Id = Guid.Empty;
             foreach(KeyValuePair<string, FolderType> KeyValue in knownFolders)
             {
                 if(filePath.StartsWith(KeyValue.Key))
@@ -180,7 +193,7 @@ namespace MyInventory.Sources.Iar
             get
             {
                 string[] elements = (System.IO.Path.GetDirectoryName(mFilePath) + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileNameWithoutExtension(mFilePath))
-                    .Split(new char[]{'/'});
+                    .Split(new char[]{'/', System.IO.Path.DirectorySeparatorChar});
 
                 int offset = 1;
                 while(offset < elements.Length)
