@@ -122,7 +122,7 @@ namespace MyInventory.Sources.Iar
 		{
 			".iar",
 			".tgz",
-			"tar.gz",
+			".gz",
 			string.Empty
 		};
 
@@ -449,6 +449,7 @@ namespace MyInventory.Sources.Iar
 				item.UpdateFromIarXml (element);
 
 				inventory.UpdateItem (item, folder);
+				mItemsLoaded.Add (item);
 			} else {
 				Item item = Context.Inventories.GetItemById (mCouchDb, itemId);
 
@@ -459,6 +460,7 @@ namespace MyInventory.Sources.Iar
 				item.UpdateFromIarXml (element);
 
 				inventory.AddItem (item, folder);
+				mItemsLoaded.Add (item);
 			}
 		}
 
