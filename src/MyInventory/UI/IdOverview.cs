@@ -36,6 +36,8 @@ namespace MyInventory.UI
 			set
 			{
 				ItemIdCtl.Text = value.Id.ToString();
+				AssetIdCtl.Text = string.Empty;
+				ByteStreamCtl.Text = string.Empty;
 
 				if (value.AssetLink.Asset != null)
 				{
