@@ -44,17 +44,17 @@ namespace MyInventory.UI
 				}
 			}			
 
+			string tempfile = null;
+
 			try
 			{
 				if (hasJpeg)
 				{
-					string tempfile = System.IO.Path.GetTempFileName();
+					tempfile = System.IO.Path.GetTempFileName();
 
 					if (ConvertToJpg(asset.Data, tempfile))
 					{
 						this.Image.Pixbuf = new Gdk.Pixbuf(tempfile);
-
-						File.Delete(tempfile);
 					}
 					else
 					{
@@ -65,6 +65,13 @@ namespace MyInventory.UI
 			catch (GLib.GException ex)
 			{
 				this.Logger.WarnFormat("Gnome exception: {0}", ex.Message);
+			}
+			finally
+			{
+				if (tempfile != null)
+				{
+					File.Delete(tempfile);
+				}
 			}
 
 			ItemIdCtl.Text = itemId.ToString();
@@ -87,6 +94,7 @@ namespace MyInventory.UI
 					if (OpenJPEG.DecodeToImage(image, out dummy, out img))
 					{
 						img.Save(fileName, ImageFormat.Jpeg);
+						img.Dispose();
 						return true;
 					}
 					else
