@@ -756,7 +756,7 @@ namespace MyInventory.UI
                     if (System.IO.Path.GetExtension(file) == ".zip" && !IarSource.IsZipfileUseable(file))
                     {
                         ShowMessagebox(System.IO.Path.GetFileName(file) + " is too complex to process, try to manually unzip the file");
-                        return;
+                        continue;
                     }
 
                     IarSource s = new IarSource(@file);
