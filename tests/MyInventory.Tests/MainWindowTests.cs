@@ -91,6 +91,9 @@ namespace MyInventory.Tests
             Ui.Call(window, "AddLinkToInventory", added, kept);
             Ui.Call(window, "AddLinkToInventory", added, removed);
             entry(removed, "Remove").Activate();
+            Ui.Call(window, "SourceSelected", iar);
+            Ui.Field<TreeView>(window, "SourceInventoryTree").ExpandAll(); // updates the items the removed link showed
+            Ui.Pump();
             entry(root, "Add folder").Activate();
             entry(root.Folders.Last(), "Remove").Activate();
             Assert.Same(added, root.Folders.Single());
