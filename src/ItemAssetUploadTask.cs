@@ -49,14 +49,8 @@ namespace MyInventory
 				}
 				else
 				{
-					foreach (Item item in link.Target.Items)
-					{
-						AddItemToContext(ctx, item, null);
-					}
-					foreach (Folder folder in link.Target.Folders)
-					{
-						ctx.PendingFolders.Enqueue(new Context.FolderPair(null, folder));
-					}
+					// the target's contents go straight into the destination, its subfolders below it
+					ctx.PendingFolders.Enqueue(new Context.FolderPair(null, link.Target));
 				}
 			}
 		}
@@ -65,7 +59,7 @@ namespace MyInventory
 		{
 			mCouchDb = couchDb;
 			//Uploading a folder
-			Context ctx = CreateContext();
+			Context ctx = CreateContext(parentDstFolder);
 			ctx.IsRecursive = isRecursive;
 			ctx.PendingFolders.Enqueue(new Context.FolderPair(parentDstFolder, srcFolder));
 		}
@@ -116,7 +110,7 @@ namespace MyInventory
 			}
 			else
 			{
-				mContexts.Peek().Destinations.Push(newDestination);
+				CreateContext(newDestination);
 			}
 		}
 		
@@ -138,6 +132,7 @@ namespace MyInventory
 			{
 				Destination = SetupDestination(client, pair.ParentToDestination, pair.Source);
 			}
+			CurrentContext.Destinations.Push(Destination);
 			
 			foreach (Item item in pair.Source.Items)
 			{
@@ -147,7 +142,10 @@ namespace MyInventory
 			foreach (Folder folder in pair.Source.Folders)
 			{
 				//Queue new folders up for processing
-				CurrentContext.PendingFolders.Enqueue(new Context.FolderPair(Destination, folder));
+				if (CurrentContext.IsRecursive)
+				{
+					CurrentContext.PendingFolders.Enqueue(new Context.FolderPair(Destination, folder));
+				}
 			}
 			foreach (Link link in pair.Source.Links)
 			{
@@ -155,7 +153,7 @@ namespace MyInventory
 				{
 					AddItemToContext(CurrentContext, ((ItemLink)link).Target, null);
 				}
-				else if (link is FolderLink)
+				else if (link is FolderLink && CurrentContext.IsRecursive)
 				{
 					FolderLink folderLink = (FolderLink)link;
 					if (!folderLink.Flattened)
