@@ -337,7 +337,8 @@ namespace MyInventory.Sources.Grid
         private void FetchFolder(GridClient client, MyInventory.Model.Inventory inventory, Folder folder)
         {
             Status(string.Format("Reading the folder '{0}' of {1}", folder.Name, Name));
-            foreach (InventoryBase node in client.Inventory.FolderContents(new UUID(folder.Id), client.Self.AgentID, true, true))
+            foreach (InventoryBase node in client.Inventory.FolderContents(new UUID(folder.Id), client.Self.AgentID, true, true)
+                ?? throw new GridConnectionException(string.Format("the grid did not send the contents of the folder '{0}'", folder.Name)))
             {
                 if (node is InventoryFolder)
                 {

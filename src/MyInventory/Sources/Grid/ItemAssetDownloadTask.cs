@@ -17,7 +17,7 @@ namespace MyInventory.Sources.Grid
 		private Dictionary<Guid, Asset> mKnownAssets;
 		private Queue<Asset> mAssetDownloadQueue = new Queue<Asset>();
 		private Queue<Folder> mTaskFolderDownloadQueue = new Queue<Folder>();
-		private Dictionary<Guid, Action<Asset>> mAttachAsset;
+		private Dictionary<Asset, Action<Asset>> mAttachAsset;
 		private Dictionary<Guid, Action<Folder>> mAttachFolder;
 		private GridClient mClient;
 		private bool mAllowDownloadCompletion = false;
@@ -31,7 +31,7 @@ namespace MyInventory.Sources.Grid
 			this.mPolicy = policy;
 			
 			this.mKnownAssets = new Dictionary<Guid, Asset> ();
-			this.mAttachAsset = new Dictionary<Guid, Action<Asset>> ();
+			this.mAttachAsset = new Dictionary<Asset, Action<Asset>> ();
 			this.mAttachFolder = new Dictionary<Guid, Action<Folder>> ();
 		}
 
@@ -158,7 +158,7 @@ namespace MyInventory.Sources.Grid
 						mController.BytesDownloaded += existingAsset.Size;
 					}
 				
-					mAttachAsset[existingAsset.AssetId].Invoke(existingAsset);
+					mAttachAsset[childAsset].Invoke(existingAsset);
 				}
 			}
 			
@@ -189,7 +189,7 @@ namespace MyInventory.Sources.Grid
 		public void AddAssetToQueue(Asset subAsset, Action<Asset> attachAsset)
 		{
 			mAssetDownloadQueue.Enqueue(subAsset);
-			mAttachAsset[subAsset.AssetId] = attachAsset;
+			mAttachAsset[subAsset] = attachAsset;
 		}
 
 		public void AddTaskFolderToQueue(Func<GridClient, Folder> downloader, Action<Folder> assignTaskFolder)

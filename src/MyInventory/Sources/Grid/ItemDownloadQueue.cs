@@ -61,7 +61,7 @@ namespace MyInventory.Sources.Grid
 					continue;
 				}
 				
-				if (item.AssetLink.Asset == null && item.AssetLink != null && policy.IsDownloadAllowed(item))
+				if (item.AssetLink != null && item.AssetLink.Asset == null && policy.IsDownloadAllowed(item))
 				{
 					Enter(item);
 				}
