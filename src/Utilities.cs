@@ -186,20 +186,18 @@ namespace MyInventory
         {
             Item result = null;
             var permissions = new Permissions((uint)PermissionMask.All, 0, 0, (uint)PermissionMask.All, (uint)PermissionMask.All);
-            using (var done = new AutoResetEvent(false))
-            {
-                client.Inventory.RequestCreateItemFromAsset(asset.Data, name, description, asset.AssetType, inventoryType, destination.Id.ToUUID(), permissions,
-                    (success, status, itemId, assetId) =>
-                    {
-                        if (success)
-                            result = new Item(destination, (InventoryItem)client.Inventory.Store[itemId]);
-                        else
-                            Logger.WarnFormat("Upload of '{0}' failed: {1}", name, status);
-                        done.Set();
-                    });
-                if (!done.WaitOne(MainClass.LongTimeout))
-                    Logger.WarnFormat("Timeout uploading '{0}'", name);
-            }
+            var done = new AutoResetEvent(false);
+            client.Inventory.RequestCreateItemFromAsset(asset.Data, name, description, asset.AssetType, inventoryType, destination.Id.ToUUID(), permissions,
+                (success, status, itemId, assetId) =>
+                {
+                    if (success)
+                        result = new Item(destination, (InventoryItem)client.Inventory.Store[itemId]);
+                    else
+                        Logger.WarnFormat("Upload of '{0}' failed: {1}", name, status);
+                    done.Set();
+                });
+            if (!done.WaitOne(MainClass.LongTimeout))
+                Logger.WarnFormat("Timeout uploading '{0}'", name);
             return result;
         }
 
@@ -213,20 +211,18 @@ namespace MyInventory
             UUID transactionId = client.Assets.RequestUpload(out assetId, asset.AssetType, asset.Data, false);
 
             Item result = null;
-            using (var done = new AutoResetEvent(false))
-            {
-                client.Inventory.RequestCreateItem(destination.Id.ToUUID(), item.Name, item.Description, asset.AssetType, transactionId,
-                    item.InventoryType, item.Permissions.NextOwnerMask, (success, created) =>
-                    {
-                        if (success)
-                            result = new Item(destination, created);
-                        else
-                            Logger.WarnFormat("The grid did not create the item '{0}'", item.Name);
-                        done.Set();
-                    });
-                if (!done.WaitOne(MainClass.LongTimeout))
-                    Logger.WarnFormat("Timeout uploading '{0}'", item.Name);
-            }
+            var done = new AutoResetEvent(false);
+            client.Inventory.RequestCreateItem(destination.Id.ToUUID(), item.Name, item.Description, asset.AssetType, transactionId,
+                item.InventoryType, item.Permissions.NextOwnerMask, (success, created) =>
+                {
+                    if (success)
+                        result = new Item(destination, created);
+                    else
+                        Logger.WarnFormat("The grid did not create the item '{0}'", item.Name);
+                    done.Set();
+                });
+            if (!done.WaitOne(MainClass.LongTimeout))
+                Logger.WarnFormat("Timeout uploading '{0}'", item.Name);
             return result;
         }
 
@@ -271,7 +267,7 @@ namespace MyInventory
             }
 
             // a rezzed object that cannot be copied leaves the inventory
-            if (!item.Permissions.OwnerMask.HasFlag(PermissionMask.Copy))
+            if (root != null && !item.Permissions.OwnerMask.HasFlag(PermissionMask.Copy))
                 client.Inventory.RemoveItem(item.Id.ToUUID());
             return root;
         }
@@ -316,6 +312,9 @@ namespace MyInventory
             }
             var parts = new List<Primitive> { root };
             parts.AddRange(CollateLinkedPrims(client, root));
+            // a prim whose properties the region has not sent yet is taken with empty ones
+            foreach (var part in parts.Where(p => p.Properties == null))
+                part.Properties = new Primitive.ObjectProperties();
             Logger.DebugFormat("Taking '{0}' ({1} prims) from the {2} region into {3}", root.Properties.Name, parts.Count, platform, destination);
 
             byte[] data;
@@ -348,20 +347,18 @@ namespace MyInventory
                 folderId = destinationFolderId != Guid.Empty ? destinationFolderId.ToUUID() : client.Inventory.Store.RootFolder.UUID;
 
             UUID newItemId = UUID.Zero;
-            using (var done = new AutoResetEvent(false))
-            {
-                client.Inventory.RequestCreateItemFromAsset(data, root.Properties.Name, root.Properties.Description, AssetType.Object,
-                    InventoryType.Object, folderId, root.Properties.Permissions, (success, status, itemId, assetId) =>
-                    {
-                        if (success)
-                            newItemId = itemId;
-                        else
-                            Logger.WarnFormat("Taking '{0}' failed: {1}", root.Properties.Name, status);
-                        done.Set();
-                    });
-                if (!done.WaitOne(MainClass.LongTimeout))
-                    Logger.WarnFormat("Timeout taking '{0}'", root.Properties.Name);
-            }
+            var done = new AutoResetEvent(false);
+            client.Inventory.RequestCreateItemFromAsset(data, root.Properties.Name, root.Properties.Description, AssetType.Object,
+                InventoryType.Object, folderId, root.Properties.Permissions, (success, status, itemId, assetId) =>
+                {
+                    if (success)
+                        newItemId = itemId;
+                    else
+                        Logger.WarnFormat("Taking '{0}' failed: {1}", root.Properties.Name, status);
+                    done.Set();
+                });
+            if (!done.WaitOne(MainClass.LongTimeout))
+                Logger.WarnFormat("Timeout taking '{0}'", root.Properties.Name);
             if (newItemId == UUID.Zero)
                 return Guid.Empty;
 
