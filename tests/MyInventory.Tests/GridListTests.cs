@@ -28,6 +28,7 @@ namespace MyInventory.Tests
             Assert.Equal(OpenMetaverse.Utils.MD5("secret"), account.Password);
             Assert.True(account.IsActive);
             Assert.Equal(account.DocId, Accounts.GetByName(couchDb, "local", "Dana", "Reed").DocId);
+            Assert.Equal(account.DocId, Accounts.GetByNick(couchDb, "local").Single().DocId);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Divan;
+using Newtonsoft.Json;
 
 namespace MyInventory.Sources.Grid.Repositories
 {
@@ -31,7 +32,7 @@ namespace MyInventory.Sources.Grid.Repositories
 		public static Account GetByName (ICouchDatabase couchDb, string grid, string first, string last)
 		{
 			var q = couchDb.Query ("accounts", "all");
-			q.Key ("[\"" + grid + "\",\"" + first + "\",\"" + last + "\"]");
+			q.Key (JsonConvert.SerializeObject (new[] { grid, first, last }));
 			
 			var retVal = q.GetResult<CouchGenericViewResult>().ValueDocument<Account>();
 			if (retVal != null)
@@ -60,9 +61,8 @@ namespace MyInventory.Sources.Grid.Repositories
 		{
 			var retVal = new List<Account>();
 			var q = couchDb.Query ("accounts", "all");
-			q.Key ("\"" + nick + "\"");
-			q.StartKey("[\"" + nick + "\"]");
-			q.EndKey("[\"" + nick + "Z\"]");
+			q.StartKey("[" + JsonConvert.ToString (nick) + "]");
+			q.EndKey("[" + JsonConvert.ToString (nick) + ",{}]");
 			
 			foreach (var item in q.GetResult<CouchGenericViewResult>().ValueDocuments<Account>())
 			{
