@@ -100,9 +100,14 @@ namespace MyInventory.Tests
         /// <summary>
         /// Links the archive's "Stuff" folder into "My inventory" and exports it with "Export to" of its context menu
         /// </summary>
-        private Account ExportStuff(ICouchDatabase couchDb, Guid policyId, out List<Item> archiveItems)
+        private Account ExportStuff(ICouchDatabase couchDb, Guid policyId, out List<Item> archiveItems, bool withLink = false)
         {
             var iar = ArchiveTests.Import(couchDb);
+            if (withLink) // a link item beside the item it points to
+            {
+                var readMe = iar.Inventory.FindItems(i => i.Name == "Read Me").Single();
+                iar.Inventory.AddItem(new Item { Name = "Read Me link", AssetType = AssetType.Link, InventoryType = readMe.InventoryType, AssetId = readMe.Id }, readMe.Parent);
+            }
             archiveItems = iar.Inventory.FindItems(i => true).ToList();
             var account = NewAccount(couchDb, Password, policyId);
             Assert.True(account.Download()); // the grid's inventory root, which "Export to" needs
@@ -118,7 +123,7 @@ namespace MyInventory.Tests
                 var export = menu.Single(m => ((Gtk.Label)m.Child).Text == "Export to");
                 ((Gtk.Menu)export.Submenu).Children.Cast<Gtk.MenuItem>().Single(m => ((Gtk.Label)m.Child).Text == "Robin Hale@standin").Activate();
                 Assert.True(status.Exported.WaitOne(60000));
-                Assert.Contains("Exported 4 of 4 items", status.Messages.Last());
+                Assert.Contains(withLink ? "Exported 5 of 5 items" : "Exported 4 of 4 items", status.Messages.Last());
             }
             Ui.Close(window);
             return account;
@@ -156,6 +161,18 @@ namespace MyInventory.Tests
         }
 
         [Fact]
+        public void ExportedLinkItemPointsAtTheExportedCopyOfItsTarget()
+        {
+            var couchDb = TestDatabase.Create();
+            List<Item> archiveItems;
+            var account = ExportStuff(couchDb, Permissive, out archiveItems, true);
+
+            Assert.True(account.Download());
+            var stuff = account.Inventory.Root.Folders.Single(f => f.Name == "My inventory").Folders.Single(f => f.Name == "Stuff");
+            Assert.Equal(stuff.Items.Single(i => i.Name == "Read Me").Id, stuff.Items.Single(i => i.IsLink).AssetId);
+        }
+
+        [Fact]
         public void DownloadPolicyDecidesWhichAssetsComeAndImportBringsOnlyItsPart()
         {
             var couchDb = TestDatabase.Create();
@@ -190,6 +207,47 @@ namespace MyInventory.Tests
 
             Assert.Equal("local", Ui.Field<Gtk.Entry>(dialog, "NickCtl").Text);
             Assert.Equal("http://localhost:" + mPort + "/", Ui.Field<Gtk.Entry>(dialog, "LoginUrlCtl").Text);
+            dialog.Destroy();
+        }
+
+        [Fact]
+        public void AutoConfigureReportsAnAnswerThatIsNoGridInfo()
+        {
+            var dialog = new MyInventory.Sources.Grid.UI.GridEditDialog(TestDatabase.Create(), null);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new HttpListener();
+            server.Prefixes.Add("http://localhost:" + port + "/");
+            server.Start();
+            int reported = 0;
+            foreach (var answer in new[] { "<html><body>No grid here</body></html>", "<gridinfo><gridnick>half" })
+            {
+                server.BeginGetContext(r =>
+                {
+                    var response = server.EndGetContext(r).Response;
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(answer);
+                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                    response.Close();
+                }, null);
+                GLib.Idle.Add(() =>
+                {
+                    var message = Gtk.Window.ListToplevels().OfType<Gtk.MessageDialog>().FirstOrDefault(m => m.Visible);
+                    if (message != null)
+                    {
+                        reported++;
+                        message.Respond(Gtk.ResponseType.Ok);
+                    }
+                    return false;
+                });
+                Ui.Field<Gtk.Entry>(dialog, "LoginUrlCtl").Text = "localhost:" + port;
+                Ui.Field<Gtk.Button>(dialog, "AutoConfigureCtl").Click();
+            }
+            server.Stop();
+
+            Assert.Equal(2, reported);
+            Assert.Equal("", Ui.Field<Gtk.Entry>(dialog, "NickCtl").Text);
             dialog.Destroy();
         }
 

@@ -35,6 +35,8 @@ namespace MyInventory.Destinations
         private string mAssetUrl;
         private Guid mOwnerId;
         private HashSet<Guid> mUploadedAssets = new HashSet<Guid>();
+        private Dictionary<Guid, Guid> mNewIds = new Dictionary<Guid, Guid>();
+        private List<KeyValuePair<Guid, Item>> mLinkItems = new List<KeyValuePair<Guid, Item>>();
         private int mItemCount;
         private int mItemsDone;
         private int mFailures;
@@ -84,6 +86,11 @@ namespace MyInventory.Destinations
                         folderId = EnsureFolder(folderId, NameOf(ancestor));
                 }
                 Export(folderId, node);
+                // the link items last, when what they point to has its new id
+                var linkItems = mLinkItems;
+                mLinkItems = null;
+                foreach (var linkItem in linkItems)
+                    ExportItem(linkItem.Key, linkItem.Value);
 
                 string result = string.Format("Exported {0} of {1} items to {2}", mItemsDone - mFailures, mItemCount, destination);
                 Logger.Info(result);
@@ -146,14 +153,14 @@ namespace MyInventory.Destinations
         {
             if (node is Folder)
             {
-                ExportContents(EnsureFolder(folderId, node.Name), (Folder)node);
+                ExportContents(mNewIds[node.Id] = EnsureFolder(folderId, node.Name), (Folder)node);
             }
             else if (node is FolderLink)
             {
                 var link = (FolderLink)node;
                 if (link.Target == null)
                     return;
-                ExportContents(link.Flattened ? folderId : EnsureFolder(folderId, link.Target.Name), link.Target);
+                ExportContents(mNewIds[link.Target.Id] = link.Flattened ? folderId : EnsureFolder(folderId, link.Target.Name), link.Target);
             }
             else if (node is ItemLink)
             {
@@ -174,6 +181,11 @@ namespace MyInventory.Destinations
 
         private void ExportItem(Guid folderId, Item item)
         {
+            if (item.IsLink && mLinkItems != null)
+            {
+                mLinkItems.Add(new KeyValuePair<Guid, Item>(folderId, item));
+                return;
+            }
             Status(string.Format("Exporting '{0}'", item.Name));
             try
             {
@@ -184,6 +196,9 @@ namespace MyInventory.Destinations
                 // the avatar's copy of the item, with an id of its own
                 Item copy = item.Clone();
                 copy.Id = Guid.NewGuid();
+                mNewIds[item.Id] = copy.Id;
+                if (item.IsLink && mNewIds.ContainsKey(item.AssetId))
+                    copy.AssetLink = new AssetReference(mNewIds[item.AssetId]);
                 copy.ParentId = folderId;
                 copy.OwnerId = mOwnerId;
                 if (!CallInventoryForResult("ADDITEM", copy.ToOpenSimXInventory()))

@@ -32,7 +32,10 @@ public partial class GridEditDialog : Gtk.Dialog {
 			if (!string.IsNullOrEmpty(loginUrl)) {
 				AutoConfigure(loginUrl);
 			}
-		} catch(WebException) {
+		} catch(Exception ex) when (ex is WebException || ex is XmlException) {
+			var msg = new MessageDialog(this,DialogFlags.Modal,MessageType.Error,ButtonsType.Ok,"The grid info could not be read: {0}",ex.Message);
+			msg.Run();
+			msg.Destroy();
 		}
 	}
 
@@ -59,7 +62,7 @@ public partial class GridEditDialog : Gtk.Dialog {
 			if (stm!=null) {
 				var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
 				var doc= XDocument.Load(XmlReader.Create(stm, settings));
-				var rootGridInfo = doc.Element("gridinfo");
+				var rootGridInfo = doc.Element("gridinfo") ?? throw new XmlException("the answer holds no gridinfo");
 				
 				if (rootGridInfo.Element("gridnick")!=null) {
 					NickCtl.Text = rootGridInfo.Element("gridnick").Value;
