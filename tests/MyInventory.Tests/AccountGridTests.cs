@@ -103,10 +103,12 @@ namespace MyInventory.Tests
         private Account ExportStuff(ICouchDatabase couchDb, Guid policyId, out List<Item> archiveItems, bool withLink = false)
         {
             var iar = ArchiveTests.Import(couchDb);
-            if (withLink) // a link item beside the item it points to
+            if (withLink) // a link item beside the item it points to, whose description holds the form's separators
             {
                 var readMe = iar.Inventory.FindItems(i => i.Name == "Read Me").Single();
-                iar.Inventory.AddItem(new Item { Name = "Read Me link", AssetType = AssetType.Link, InventoryType = readMe.InventoryType, AssetId = readMe.Id }, readMe.Parent);
+                readMe.Description = "size=L&color=red";
+                Context.Inventories.Save(couchDb, readMe);
+                iar.Inventory.AddItem(new Item { Name = "Read Me link", Description = string.Empty, AssetType = AssetType.Link, InventoryType = readMe.InventoryType, AssetId = readMe.Id }, readMe.Parent);
             }
             archiveItems = iar.Inventory.FindItems(i => true).ToList();
             var account = NewAccount(couchDb, Password, policyId);
@@ -141,35 +143,26 @@ namespace MyInventory.Tests
         {
             var couchDb = TestDatabase.Create();
             List<Item> archiveItems;
-            var account = ExportStuff(couchDb, Permissive, out archiveItems);
+            var account = ExportStuff(couchDb, Permissive, out archiveItems, true);
 
             Assert.True(account.Download());
 
             var inventory = new MyInventory.Model.Inventory(account.Inventory.Id); // as stored, not the repository's cached copy
             inventory.Initialize(couchDb);
             var stuff = inventory.Root.Folders.Single(f => f.Name == "My inventory").Folders.Single(f => f.Name == "Stuff");
-            Assert.Equal(new[] { "Hello Script", "Read Me", "Red Shirt", "Sample Box" }, stuff.Items.Select(i => i.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Hello Script", "Read Me", "Read Me link", "Red Shirt", "Sample Box" }, stuff.Items.Select(i => i.Name).OrderBy(n => n));
+            Assert.Equal(stuff.Items.Single(i => i.Name == "Read Me").Id, stuff.Items.Single(i => i.IsLink).AssetId);
             foreach (var item in stuff.Items)
             {
                 var archived = archiveItems.Single(i => i.Name == item.Name);
                 Assert.NotEqual(archived.Id, item.Id);
+                Assert.Equal(archived.Description, item.Description);
                 Assert.Equal(account.AvatarId, item.OwnerId);
-                Assert.Equal(DataOf(couchDb, archived.AssetId), DataOf(couchDb, item.AssetId));
+                if (!item.IsLink)
+                    Assert.Equal(DataOf(couchDb, archived.AssetId), DataOf(couchDb, item.AssetId));
             }
             var box = (ObjectAsset)Context.Assets.GetByAssetId(couchDb, stuff.Items.Single(i => i.Name == "Sample Box").AssetId);
             Assert.Equal("Box Script", box.Primitives.Single().TaskFolder.Items.Single().Name);
-        }
-
-        [Fact]
-        public void ExportedLinkItemPointsAtTheExportedCopyOfItsTarget()
-        {
-            var couchDb = TestDatabase.Create();
-            List<Item> archiveItems;
-            var account = ExportStuff(couchDb, Permissive, out archiveItems, true);
-
-            Assert.True(account.Download());
-            var stuff = account.Inventory.Root.Folders.Single(f => f.Name == "My inventory").Folders.Single(f => f.Name == "Stuff");
-            Assert.Equal(stuff.Items.Single(i => i.Name == "Read Me").Id, stuff.Items.Single(i => i.IsLink).AssetId);
         }
 
         [Fact]

@@ -425,31 +425,13 @@ namespace MyInventory.Destinations
         }
 
         /// <summary>
-        /// Posts an XInventory call; the reader is left on the first child of the ServerResponse.
+        /// Posts an XInventory call, whose fields come form-encoded; the reader is left on the first child of the ServerResponse.
         /// </summary>
         private XmlReader CallInventory(string method, string fields)
         {
-            XmlReader reader = Send(mInventoryUrl, "application/x-www-form-urlencoded", "METHOD=" + method + "&" + FormEncode(fields), "ServerResponse");
+            XmlReader reader = Send(mInventoryUrl, "application/x-www-form-urlencoded", "METHOD=" + method + "&" + fields, "ServerResponse");
             reader.ReadStartElement("ServerResponse");
             return reader;
-        }
-
-        /// <summary>
-        /// Folder/Item.ToOpenSimXInventory join "key=value" with '&amp;' and leave the values as they are:
-        /// a piece without a "key=" belongs to the value before it (a name such as "Shoes &amp; socks").
-        /// </summary>
-        private static string FormEncode(string fields)
-        {
-            var pairs = new List<KeyValuePair<string, string>>();
-            foreach (string piece in fields.Split('&'))
-            {
-                int equals = piece.IndexOf('=');
-                if (equals > 0 && piece.Take(equals).All(char.IsLetter))
-                    pairs.Add(new KeyValuePair<string, string>(piece.Substring(0, equals), piece.Substring(equals + 1)));
-                else if (pairs.Count > 0)
-                    pairs[pairs.Count - 1] = new KeyValuePair<string, string>(pairs[pairs.Count - 1].Key, pairs[pairs.Count - 1].Value + "&" + piece);
-            }
-            return string.Join("&", pairs.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)));
         }
 
         #endregion

@@ -293,7 +293,7 @@ namespace MyInventory.Model
             sb.AppendFormat("ParentID={0}&", ParentId);
             sb.AppendFormat("Type={0}&", (int)AssetType.Unknown); // -1
             sb.AppendFormat("Version={0}&", Version);
-            sb.AppendFormat("Name={0}&", Name);
+            sb.AppendFormat("Name={0}&", System.Web.HttpUtility.UrlEncode(Name));
             sb.AppendFormat("Owner={0}&", ownerId);
             sb.AppendFormat("ID={0}", Id);
 
