@@ -12,7 +12,7 @@ namespace MyInventory.Sources.Grid
 	public class ItemAssetDownloadTask
 	{
 		public readonly ILog Logger = LogManager.GetLogger ("MyInventory.Download");
-		private ItemDownloadQueue mController;
+		private ItemDownloadQueue mQueue;
 		private Stack<Item> mItemDownloadRecursion = new Stack<Item>();
 		private Dictionary<Guid, Asset> mKnownAssets;
 		private Queue<Asset> mAssetDownloadQueue = new Queue<Asset>();
@@ -23,9 +23,9 @@ namespace MyInventory.Sources.Grid
 		private bool mAllowDownloadCompletion = false;
 		private IDownloadPolicy mPolicy;
 
-		public ItemAssetDownloadTask (ItemDownloadQueue controler, Folder workFolder, string platform, IDownloadPolicy policy)
+		public ItemAssetDownloadTask (ItemDownloadQueue queue, Folder workFolder, string platform, IDownloadPolicy policy)
 		{
-			this.mController = controler;
+			this.mQueue = queue;
 			this.WorkFolder = workFolder;
 			this.Platform = platform;
 			this.mPolicy = policy;
@@ -53,7 +53,7 @@ namespace MyInventory.Sources.Grid
 			}
 			else if (!mPolicy.OverwriteExistingAssets)
 			{
-				asset = Context.Assets.GetByAssetId(mController.CouchDb, assetId);
+				asset = Context.Assets.GetByAssetId(mQueue.CouchDb, assetId);
 				if (asset != null)
 				{
 					mKnownAssets.Add(assetId, asset);
@@ -80,7 +80,7 @@ namespace MyInventory.Sources.Grid
                      
                     if (asset.Data != null && asset.AssetId != Guid.Empty)
                     {
-						Context.Assets.Save(mController.CouchDb, asset, mPolicy.OverwriteExistingAssets);
+						Context.Assets.Save(mQueue.CouchDb, asset, mPolicy.OverwriteExistingAssets);
 						mKnownAssets.Add(asset.AssetId, asset);
 					}
                      
@@ -89,7 +89,7 @@ namespace MyInventory.Sources.Grid
 
 				if (asset != null)
 				{
-					mController.BytesDownloaded += asset.Size;
+					mQueue.BytesDownloaded += asset.Size;
 				}
 			}
             return asset;
@@ -130,7 +130,7 @@ namespace MyInventory.Sources.Grid
 				item.AssetLink = new AssetReference(asset);
 				if (persistItemAllowed)
 				{
-					Context.Inventories.Save(mController.CouchDb, item, mPolicy.OverwriteExistingAssets);
+					Context.Inventories.Save(mQueue.CouchDb, item, mPolicy.OverwriteExistingAssets);
 				}
 			}
 				
@@ -153,9 +153,9 @@ namespace MyInventory.Sources.Grid
 						existingAsset = childAsset;
 						existingAsset.Download(mClient, this, inheritedPermissions);
 						
-						Context.Assets.Save(mController.CouchDb, existingAsset, mPolicy.OverwriteExistingAssets);
+						Context.Assets.Save(mQueue.CouchDb, existingAsset, mPolicy.OverwriteExistingAssets);
 						mKnownAssets.Add(existingAsset.AssetId, existingAsset);
-						mController.BytesDownloaded += existingAsset.Size;
+						mQueue.BytesDownloaded += existingAsset.Size;
 					}
 				
 					mAttachAsset[childAsset].Invoke(existingAsset);
@@ -167,7 +167,7 @@ namespace MyInventory.Sources.Grid
 				Folder taskFolder = mTaskFolderDownloadQueue.Dequeue();
 				if (taskFolder != null)
 				{
-					ItemDownloadQueue queue = new ItemDownloadQueue(mController.CouchDb, taskFolder, mPolicy);
+					ItemDownloadQueue queue = new ItemDownloadQueue(mQueue.CouchDb, taskFolder, mPolicy);
 					while (queue.Count > 0)
 					{
 						Item itemToRetrieve = queue.Leave();

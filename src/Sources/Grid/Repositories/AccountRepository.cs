@@ -29,10 +29,10 @@ namespace MyInventory.Sources.Grid.Repositories
 			couchDb.DeleteDocument(account);
 		}
 		
-		public static Account GetByName (ICouchDatabase couchDb, string grid, string first, string last)
+		public static Account GetByName (ICouchDatabase couchDb, string gridNick, string first, string last)
 		{
 			var q = couchDb.Query ("accounts", "all");
-			q.Key (JsonConvert.SerializeObject (new[] { grid, first, last }));
+			q.Key (JsonConvert.SerializeObject (new[] { gridNick, first, last }));
 			
 			var retVal = q.GetResult<CouchGenericViewResult>().ValueDocument<Account>();
 			if (retVal != null)
@@ -72,13 +72,13 @@ namespace MyInventory.Sources.Grid.Repositories
 			return retVal;
 		}
 		
-		public static IEnumerable<Account> GetByGridId (ICouchDatabase couchDb, string nick)
+		public static IEnumerable<Account> GetByGridId (ICouchDatabase couchDb, string gridId)
 		{
 			var retVal = new List<Account>();
 			var q = couchDb.Query ("accounts", "byGridId");
-			q.Key ("\"" + nick + "\"");
-			q.StartKey("[\"" + nick + "\"]");
-			q.EndKey("[\"" + nick + "Z\"]");
+			q.Key ("\"" + gridId + "\"");
+			q.StartKey("[\"" + gridId + "\"]");
+			q.EndKey("[\"" + gridId + "Z\"]");
 			
 			foreach (var item in q.GetResult<CouchGenericViewResult>().ValueDocuments<Account>())
 			{

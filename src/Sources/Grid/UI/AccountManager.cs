@@ -40,11 +40,11 @@ namespace MyInventory.Sources.Grid.UI
 				mIsNew = true;
 			}
 			int index = 0;
-			foreach (var policy in DownloadPolicies.KnownPolicies.Keys) {
-				var instance = DownloadPolicies.GetInstance(policy, mEditedObject);
-				if (IsPolicyValidForGrid(instance, grid)) {
-					DownloadPolicyCtl.AppendText(instance.Name);
-					if (instance.Id == mEditedObject.DownloadPolicyId) {
+			foreach (var policyId in DownloadPolicies.KnownPolicies.Keys) {
+				var policy = DownloadPolicies.GetInstance(policyId, mEditedObject);
+				if (IsPolicyValidForGrid(policy, grid)) {
+					DownloadPolicyCtl.AppendText(policy.Name);
+					if (policy.Id == mEditedObject.DownloadPolicyId) {
 						DownloadPolicyCtl.Active = index;
 					}
 					index++;
@@ -63,11 +63,11 @@ namespace MyInventory.Sources.Grid.UI
 		{
 			TreeIter iter;
 			if (DownloadPolicyCtl.GetActiveIter(out iter)) {
-				var val = (string) DownloadPolicyCtl.Model.GetValue(iter, 0);
-				foreach (var policy in DownloadPolicies.KnownPolicies.Keys) {
-					var instance = DownloadPolicies.GetInstance(policy, mEditedObject);
-					if (instance.Name == val) {
-						mEditedObject.DownloadPolicyId = instance.Id;
+				var policyName = (string) DownloadPolicyCtl.Model.GetValue(iter, 0);
+				foreach (var policyId in DownloadPolicies.KnownPolicies.Keys) {
+					var policy = DownloadPolicies.GetInstance(policyId, mEditedObject);
+					if (policy.Name == policyName) {
+						mEditedObject.DownloadPolicyId = policy.Id;
 						break;
 					}
 				}

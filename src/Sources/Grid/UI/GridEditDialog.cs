@@ -50,18 +50,18 @@ public partial class GridEditDialog : Gtk.Dialog {
 			return;
 		}
 		
-		var uri2 = new Uri(uri,"/get_grid_info"); 
+		var gridInfoUri = new Uri(uri,"/get_grid_info"); 
 				
-		var webReq = WebRequest.Create(uri2);
+		var webReq = WebRequest.Create(gridInfoUri);
 		webReq.Method="GET";
 		webReq.Timeout = 10000;
 		
 		using (var response = webReq.GetResponse()) {
-			var stm = response.GetResponseStream();		
+			var stream = response.GetResponseStream();		
 				
-			if (stm!=null) {
+			if (stream!=null) {
 				var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-				var doc= XDocument.Load(XmlReader.Create(stm, settings));
+				var doc= XDocument.Load(XmlReader.Create(stream, settings));
 				var rootGridInfo = doc.Element("gridinfo") ?? throw new XmlException("the answer holds no gridinfo");
 				
 				if (rootGridInfo.Element("gridnick")!=null) {

@@ -65,8 +65,8 @@ namespace MyInventory.Sources.Grid.UI
                 mStore = new Gtk.ListStore(typeof (Grid));
 
                 // Assign cell render delegates
-                gridName.SetCellDataFunc(nameCellRenderer, RenderNick);
-                nickName.SetCellDataFunc(nickCellRenderer, RenderName);
+                gridName.SetCellDataFunc(nameCellRenderer, RenderName);
+                nickName.SetCellDataFunc(nickCellRenderer, RenderNick);
                 accountCount.SetCellDataFunc(accountCountCellRenderer, RenderAccountCount);
 
                 // Hook store to tree control
@@ -110,29 +110,6 @@ namespace MyInventory.Sources.Grid.UI
             }
 
             /// <summary>
-            /// Raises the name cell event.
-            /// </summary>
-            /// <param name='column'>
-            /// Column
-            /// </param>
-            /// <param name='cell'>
-            /// Cell
-            /// </param>
-            /// <param name='model'>
-            /// Model
-            /// </param>
-            /// <param name='iter'>
-            /// Iterator
-            /// </param>
-            void RenderName(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
-            {
-                var grid = (Grid) model.GetValue(iter, 0);
-
-                // Show grid nick
-                (cell as Gtk.CellRendererText).Text = grid.Nick;
-            }
-
-            /// <summary>
             /// Raises the nick cell event.
             /// </summary>
             /// <param name='column'>
@@ -148,6 +125,29 @@ namespace MyInventory.Sources.Grid.UI
             /// Iterator
             /// </param>
             void RenderNick(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
+            {
+                var grid = (Grid) model.GetValue(iter, 0);
+
+                // Show grid nick
+                (cell as Gtk.CellRendererText).Text = grid.Nick;
+            }
+
+            /// <summary>
+            /// Raises the name cell event.
+            /// </summary>
+            /// <param name='column'>
+            /// Column
+            /// </param>
+            /// <param name='cell'>
+            /// Cell
+            /// </param>
+            /// <param name='model'>
+            /// Model
+            /// </param>
+            /// <param name='iter'>
+            /// Iterator
+            /// </param>
+            void RenderName(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
             {
                 var grid = (Grid) model.GetValue(iter, 0);
 
