@@ -32,7 +32,7 @@ namespace MyInventory
 			else if (source is ItemLink)
 			{
 				ItemLink link = (ItemLink)source;
-				AddItemToContext(ctx, ((ItemLink)link).Target, null);
+				AddItemToContext(ctx, link.Target, null);
 			}
 			else if (source is Folder)
 			{
@@ -45,7 +45,7 @@ namespace MyInventory
 				FolderLink link = (FolderLink)source;
 				if (!link.Flattened)
 				{
-					ctx.PendingFolders.Enqueue(new Context.FolderPair(null, (source as FolderLink).Target));
+					ctx.PendingFolders.Enqueue(new Context.FolderPair(null, link.Target));
 				}
 				else
 				{
@@ -122,17 +122,17 @@ namespace MyInventory
 		private void SetupContextForFolderPair(GridClient client)
 		{
 			Context.FolderPair pair = CurrentContext.PendingFolders.Dequeue();
-			Folder Destination;
+			Folder destination;
 			// Pending Destination
 			if (pair.ParentToDestination == null)
 			{
-				Destination = CurrentContext.RealDestination;
+				destination = CurrentContext.RealDestination;
 			}
 			else
 			{
-				Destination = SetupDestination(client, pair.ParentToDestination, pair.Source);
+				destination = SetupDestination(client, pair.ParentToDestination, pair.Source);
 			}
-			CurrentContext.Destinations.Push(Destination);
+			CurrentContext.Destinations.Push(destination);
 			
 			foreach (Item item in pair.Source.Items)
 			{
@@ -144,7 +144,7 @@ namespace MyInventory
 				//Queue new folders up for processing
 				if (CurrentContext.IsRecursive)
 				{
-					CurrentContext.PendingFolders.Enqueue(new Context.FolderPair(Destination, folder));
+					CurrentContext.PendingFolders.Enqueue(new Context.FolderPair(destination, folder));
 				}
 			}
 			foreach (Link link in pair.Source.Links)
@@ -158,13 +158,13 @@ namespace MyInventory
 					FolderLink folderLink = (FolderLink)link;
 					if (!folderLink.Flattened)
 					{
-						CurrentContext.PendingFolders.Enqueue(new Context.FolderPair(Destination, folderLink.Target));
+						CurrentContext.PendingFolders.Enqueue(new Context.FolderPair(destination, folderLink.Target));
 					}
 					else
 					{
 						foreach (Folder folder in folderLink.Target.Folders)
 						{
-							CurrentContext.PendingFolders.Enqueue(new Context.FolderPair(Destination, folder));
+							CurrentContext.PendingFolders.Enqueue(new Context.FolderPair(destination, folder));
 						}
 						foreach (Item item in folderLink.Target.Items)
 						{
@@ -327,8 +327,8 @@ namespace MyInventory
 			
 			public void BuildRealDestination(GridClient client)
 			{
-				InventoryFolder RealRoot = client.Inventory.Store.RootFolder;
-				Guid parentId = RealRoot.UUID.Guid;
+				InventoryFolder rootFolder = client.Inventory.Store.RootFolder;
+				Guid parentId = rootFolder.UUID.Guid;
 				Folder newFolder = null;
 				foreach (InventoryNode nextNode in DestinationPath)
 				{

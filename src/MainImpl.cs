@@ -7,13 +7,11 @@ using log4net;
 using OpenMetaverse;
 using MyInventory.UI;
 using MyInventory.Repositories;
-using System.Reflection;
 using Nini.Config;
 using MyInventory.Sources.Grid;
 using Divan;
 using MyInventory.Sources.Grid.Repositories;
 using MyInventory.Model;
-using MyInventory.Sources.Grid;
 
 namespace MyInventory
 {
@@ -177,7 +175,7 @@ namespace MyInventory
 
 		public static void LoadSettings(string[] args)
 		{
-			string executingPath = Path.GetDirectoryName(Path.Combine(new string[] { Assembly.GetExecutingAssembly().Location }));
+			string executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
 			//Always load the built-in settings
 			mSystemSettings = new IniConfigSource(Path.Combine(executingPath, "MyInventory.ini"));
@@ -223,29 +221,29 @@ namespace MyInventory
 			Console.WriteLine(productAttribute.Product);
 			
 			Microsoft.Win32.RegistryKey HKCU = Microsoft.Win32.Registry.CurrentUser;
-			Microsoft.Win32.RegistryKey k1 = HKCU.OpenSubKey("SOFTWARE\\" + productAttribute.Product, true);
-			if (k1 == null)
+			Microsoft.Win32.RegistryKey productKey = HKCU.OpenSubKey("SOFTWARE\\" + productAttribute.Product, true);
+			if (productKey == null)
 			{
-				k1 = HKCU.CreateSubKey("SOFTWARE\\" + productAttribute.Product);
+				productKey = HKCU.CreateSubKey("SOFTWARE\\" + productAttribute.Product);
 			}
 			
-			Microsoft.Win32.RegistryKey gridKey = k1.OpenSubKey("Grid");
+			Microsoft.Win32.RegistryKey gridKey = productKey.OpenSubKey("Grid");
 			if (gridKey == null)
 			{
 				// Grid key does not exist => create
-				gridKey = k1.CreateSubKey("Grid");
+				gridKey = productKey.CreateSubKey("Grid");
 			}
 			gridKey.Close();
 			
-			Microsoft.Win32.RegistryKey databaseKey = k1.OpenSubKey("Database");
+			Microsoft.Win32.RegistryKey databaseKey = productKey.OpenSubKey("Database");
 			if (databaseKey == null)
 			{
 				// Database key does not exist => create
-				databaseKey = k1.CreateSubKey("Database");
+				databaseKey = productKey.CreateSubKey("Database");
 			}
 			databaseKey.Close();
 			
-			k1.Close();			
+			productKey.Close();			
 		}
 
 		public static int GetSetting(string group, string name, int defaultValue) 

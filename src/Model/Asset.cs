@@ -316,8 +316,7 @@ namespace MyInventory.Model
 
         public virtual object Clone()
         {
-            var clone = (Asset)MemberwiseClone();
-            return clone;
+            return MemberwiseClone();
         }
 
         #endregion
@@ -458,7 +457,7 @@ namespace MyInventory.Model
         public void WriteJson(JsonWriter writer)
         {
             writer.WritePropertyName("_id");
-            writer.WriteValue(Id.ToString());
+            writer.WriteValue(Id);
 
             if (!String.IsNullOrEmpty(Rev))
             {

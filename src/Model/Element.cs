@@ -178,7 +178,7 @@ namespace MyInventory.Model
         }
 
         /// <summary>
-        /// Id Reflection to the Division
+        /// Id Reflection to Divan
         /// </summary>
         protected string _id
         {
@@ -193,7 +193,7 @@ namespace MyInventory.Model
         }
 
         /// <summary>
-        /// Rev. Reflection to Division
+        /// Rev. Reflection to Divan
         /// </summary>
         protected string _rev
         {
@@ -214,10 +214,8 @@ namespace MyInventory.Model
         protected static string IconPath(string name)
         {
             return Path.Combine(
-                Path.Combine(
                     Context.GetSetting("Paths", "Icons", @"./Icons"),
-                    name)
-                );
+                    name);
         }
 
         static Element()

@@ -266,11 +266,11 @@ namespace MyInventory.Model
 
         public bool UpdateFromOpenSimXInventory(XmlReader reader, string nodeName = "folder")
         {
-            var rSuccess = true;
+            var read = false;
 
             if (reader.Name == nodeName)
             {
-                rSuccess = false;
+                read = true;
 
                 reader.ReadStartElement(nodeName);
                 ParentId = new Guid(reader.ReadElementString("ParentID"));
@@ -283,7 +283,7 @@ namespace MyInventory.Model
                 reader.ReadEndElement();
             }
 
-            return !rSuccess;
+            return read;
         }
 
         public string ToOpenSimXInventory(Guid ownerId)

@@ -68,16 +68,13 @@ namespace MyInventory.Model
                 failure = e;
             }
 
-            InventoryNode node = null;
-
-            foreach (var item in mNodeLookupTable.Values)
+            foreach (var node in mNodeLookupTable.Values)
             {
                 try
                 {                
-                    node = item;
-                    if (item.IsDirty)
+                    if (node.IsDirty)
                     {
-                        Context.Inventories.Save(mCouchDb, item);
+                        Context.Inventories.Save(mCouchDb, node);
                     }
                 }
                 catch (Exception e)
@@ -158,7 +155,7 @@ namespace MyInventory.Model
                 }
             }
 
-            var deadLinks = new List<Guid>();
+            var removedNodeIds = new List<Guid>();
 
             // Now that all the items are in the lookup table, iterate over 
             // them to hook them together.
@@ -178,7 +175,7 @@ namespace MyInventory.Model
                         {
                             Logger.WarnFormat("The folder '{0}' appears to be fatherless, it is being deleted", folder.Name);
                             Context.Inventories.Delete(couchDb, folder);
-                            deadLinks.Add(folder.Id);
+                            removedNodeIds.Add(folder.Id);
                         }
                     }
                     else
@@ -198,7 +195,7 @@ namespace MyInventory.Model
                     {
                         Logger.WarnFormat("The item '{0}' appears to be fatherless, it is being deleted", item.Name);
                         Context.Inventories.Delete(couchDb, item);
-                        deadLinks.Add(item.Id);
+                        removedNodeIds.Add(item.Id);
                     }
                 }
                 else if (node is Link)
@@ -215,16 +212,16 @@ namespace MyInventory.Model
                         else
                         {
                             Context.Inventories.Delete(couchDb, link);
-                            deadLinks.Add(link.Id);
+                            removedNodeIds.Add(link.Id);
                         }
                     }
                 }
             }
 
             // Clean up dead links and fatherless nodes
-            foreach (var link in deadLinks)
+            foreach (var id in removedNodeIds)
             {
-                mNodeLookupTable.Remove(link);
+                mNodeLookupTable.Remove(id);
             }
 
             mIsRealized = true;

@@ -321,10 +321,10 @@ namespace MyInventory.Model
         }
         public bool UpdateFromOpenSimXInventory(XmlReader reader, string nodeName = "item")
         {
-            bool ret = true;
+            bool read = false;
             if (reader.Name == nodeName)
             {
-                ret = false;
+                read = true;
 
                 // Read the strings portion - from the Linden to the internal inventory
                 reader.ReadStartElement(nodeName);
@@ -375,7 +375,7 @@ namespace MyInventory.Model
                 this.Permissions = new Permissions(basePermissions, everyonePermissions, groupPermissions, nextPermissions, currentPermissions);
                 reader.ReadEndElement();
             }
-            return !ret;
+            return read;
         }
         public virtual OpenMetaverse.InventoryItem ToOmvItem()
         {

@@ -69,8 +69,7 @@ namespace MyInventory.Repositories
 		
 		public Model.Asset GetByAssetId (ICouchDatabase couchDb, Guid assetId)
 		{
-			var retVal = couchDb.GetArbitraryDocument<Model.Asset>(assetId.ToString(), () => new Model.Asset());
-			return retVal;
+			return couchDb.GetArbitraryDocument<Model.Asset>(assetId.ToString(), () => new Model.Asset());
 		}
 		
 		public IEnumerable<Model.Asset> GetAll(ICouchDatabase couchDb)

@@ -12,9 +12,9 @@ namespace MyInventory.Repositories
 		
 		public void Save(ICouchDatabase couchDb, Model.ByteStream b)
 		{
-			if (!couchDb.HasDocument(b.Id as string) || b.Rev != null)
+			if (!couchDb.HasDocument(b.Id) || b.Rev != null)
 			{
-				((ICouchDatabase)couchDb).SaveDocument(b);
+				couchDb.SaveDocument(b);
 			}
 		}
 		
@@ -25,7 +25,7 @@ namespace MyInventory.Repositories
 			if (mByteStreamCache.ContainsKey (id)) 
 				return true;
 			
-			return couchDb.HasDocument(id as string);
+			return couchDb.HasDocument(id);
 		}
 		
 		public void Delete(ICouchDatabase couchDb, Model.ByteStream b)
@@ -38,7 +38,7 @@ namespace MyInventory.Repositories
 		{
 			if (!mByteStreamCache.ContainsKey (id)) 
 			{
-				var val = couchDb.GetDocument<Model.ByteStream>(id as string);
+				var val = couchDb.GetDocument<Model.ByteStream>(id);
 				if (val != null)
 					mByteStreamCache.Add (id, val);
 			}

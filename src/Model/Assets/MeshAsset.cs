@@ -118,8 +118,7 @@ namespace MyInventory.Model.Assets
 		
 		public override object Clone()
 		{
-			var newAsset = (MeshAsset)MemberwiseClone();
-			return newAsset;
+			return MemberwiseClone();
 		}
 	}
 }

@@ -40,11 +40,11 @@ namespace MyInventory.Model.Serializing
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            MemberWrapper fn = GetFunc(value.GetType(), "Reference");
-            writer.WriteValue(fn.GetValue(value));
+            MemberWrapper member = FindMember(value.GetType(), "Reference");
+            writer.WriteValue(member.GetValue(value));
         }
 
-        private static MemberWrapper GetFunc(Type t, string name)
+        private static MemberWrapper FindMember(Type t, string name)
         {
             var members = t.GetMember(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase |
                  BindingFlags.NonPublic);

@@ -30,8 +30,8 @@ namespace MyInventory.Model.Serializing
             else
             {
                 JObject jObject = JObject.Load(reader);
-                string itemType = jObject["docType"].Value<string>();
-                switch(itemType)
+                string docType = jObject["docType"].Value<string>();
+                switch(docType)
                 {
                     case "Folder": result = new Folder(); break;
                     case "FolderLink": result = new FolderLink(); break;

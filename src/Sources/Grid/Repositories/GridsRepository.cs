@@ -13,8 +13,7 @@ namespace MyInventory.Sources.Grid.Repositories
 		
 		public static Grid GetByDocId (ICouchDatabase couchDb, Guid id)
 		{
-			var retVal = couchDb.GetDocument<Grid>(id.ToString());
-			return retVal;
+			return couchDb.GetDocument<Grid>(id.ToString());
 		}
 		
 		public static Grid GetByNick (ICouchDatabase couchDb, string nick)
