@@ -187,7 +187,7 @@ namespace MyInventory.Model.Assets
 
         public static void WriteValue(this XmlWriter writer, string name, OpenMetaverse.Quaternion value)
         {
-            if(Math.Abs(value.X) <= (float)0.0001 && Math.Abs(value.Y) <= (float)0.0001 && Math.Abs(value.Z) <= (float)0.0001 && Math.Abs(value.W) <= (float)0.0001)
+            if(Math.Abs(value.X) <= 0.0001f && Math.Abs(value.Y) <= 0.0001f && Math.Abs(value.Z) <= 0.0001f && Math.Abs(value.W) <= 0.0001f)
             {
                 Console.WriteLine("Null Quaternion encontered");
                 value = Quaternion.Identity;

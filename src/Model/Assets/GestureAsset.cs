@@ -61,12 +61,12 @@ namespace MyInventory.Model.Assets
 						
 						if (step.AnimationStart)
 						{
-							var subItem = Factory(OpenMetaverse.AssetType.Animation, step.ID.Guid);
+							var animationAsset = Factory(OpenMetaverse.AssetType.Animation, step.ID.Guid);
 							
-							if (subItem != null)
+							if (animationAsset != null)
 							{
-								subItem.Name = step.Name;
-								task.AddAssetToQueue(subItem, sa => AddSubAsset(sa));
+								animationAsset.Name = step.Name;
+								task.AddAssetToQueue(animationAsset, sa => AddSubAsset(sa));
 							}
 						}
 						
@@ -74,12 +74,12 @@ namespace MyInventory.Model.Assets
 						
 					case GestureStepType.Sound:
 						var soundStep = (GestureStepSound)sequenceItem;
-						var subSoundItem = Factory(OpenMetaverse.AssetType.Sound, soundStep.ID.Guid);
+						var soundAsset = Factory(OpenMetaverse.AssetType.Sound, soundStep.ID.Guid);
 						
-						if (subSoundItem != null)
+						if (soundAsset != null)
 						{
-							subSoundItem.Name = soundStep.Name;
-							task.AddAssetToQueue(subSoundItem, sa => AddSubAsset(sa));
+							soundAsset.Name = soundStep.Name;
+							task.AddAssetToQueue(soundAsset, sa => AddSubAsset(sa));
 						}
 						break;
 					}
@@ -169,7 +169,7 @@ namespace MyInventory.Model.Assets
 						assetUploaded.Set();
 					});
 					
-					if (!assetUploaded.WaitOne(30000, false) || createdItem == null)
+					if (!assetUploaded.WaitOne(MainClass.LongTimeout, false) || createdItem == null)
 					{
 						Element.Logger.WarnFormat("Failed to upload gesture '{0}'", task.Item.Name);
 						return new List<Item> { newItem };
@@ -186,7 +186,7 @@ namespace MyInventory.Model.Assets
 						assetUploaded.Set();
 					});
 					
-					if (!assetUploaded.WaitOne(30000, false))
+					if (!assetUploaded.WaitOne(MainClass.LongTimeout, false))
 					{
 						Element.Logger.WarnFormat("Failed to upload gesture '{0}'", task.Item.Name);
 					}

@@ -97,7 +97,7 @@ namespace MyInventory.Model.Assets
 			
 			// Create from asset *sometimes* does not succeed (so far never a success for meshes)
 			// https://wiki.secondlife.com/wiki/Inventory_API
-			if (!itemReceived.WaitOne(30000, false))
+			if (!itemReceived.WaitOne(MainClass.LongTimeout, false))
 			{
 				Element.Logger.Warn("Timeout waiting for upload of mesh");
 			}

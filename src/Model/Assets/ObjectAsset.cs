@@ -178,14 +178,14 @@ namespace MyInventory.Model.Assets
             objectAsset.AssetId = Guid.NewGuid();
             objectAsset._rev = null;
             var linkSet = new LinkSet();
-            var hit = true;
+            var isRoot = true;
             var pos = client.Self.SimPosition + new Vector3(0f, 0f, 3f);
-            var trueRoot = Quaternion.Identity;
+            var rootRotation = Quaternion.Identity;
             foreach (var prim in objectAsset.Primitives)
             {
-                if(hit)
+                if(isRoot)
                 {
-                    trueRoot = prim.OmvPrimitive.Rotation;
+                    rootRotation = prim.OmvPrimitive.Rotation;
                     prim.OmvPrimitive.Rotation = Quaternion.Identity;
                     prim.OmvPrimitive.Position = pos;
                     prim.RemapAssetIds(uploadedMap);
@@ -200,19 +200,19 @@ namespace MyInventory.Model.Assets
                     prim.RemapAssetIds(uploadedMap);
                     linkSet.Children.Add(prim.Upload(client, task));
                 }
-                hit = false;
+                isRoot = false;
             }
 
             var ids = linkSet.GetLocalIdSet();
             client.Objects.LinkPrims(client.Network.CurrentSim, ids.ToList());
             Thread.Sleep(5000); // Needs to a) happen after link and b) give some time for the OS sim to catch up...
-            client.Objects.SetRotation(client.Network.CurrentSim, linkSet.Root.LocalID, trueRoot);
+            client.Objects.SetRotation(client.Network.CurrentSim, linkSet.Root.LocalID, rootRotation);
             // Drop destination folder immediately in case directory deleted
             if(!task.Destination.IsTaskFolder)
                 task.PopDestination();
-            var deRezed = Utilities.DeRezObject(client, linkSet.Root, DeRezDestination.AgentInventoryTake, task.Destination.Id, "OpenSim");
-            if(deRezed != Guid.Empty) {
-                var newItem = (InventoryItem) client.Inventory.Store[deRezed.ToUUID()];
+            var takenItemId = Utilities.DeRezObject(client, linkSet.Root, DeRezDestination.AgentInventoryTake, task.Destination.Id, "OpenSim");
+            if(takenItemId != Guid.Empty) {
+                var newItem = (InventoryItem) client.Inventory.Store[takenItemId.ToUUID()];
                 var item = new Item(task.Destination, newItem);
                 task.Destination.AddChild(item);
                 return new List<Item>{ item };

@@ -203,10 +203,10 @@ namespace MyInventory.Model.Assets
             if (Mesh != null)
                 Mesh.Realize(couchDb);
 
-            foreach (Item script in TaskFolder.Items)
+            foreach (Item item in TaskFolder.Items)
             {
-                script.Parent = TaskFolder;
-                script.RealizeAssets(couchDb);
+                item.Parent = TaskFolder;
+                item.RealizeAssets(couchDb);
             }
         }
 
@@ -320,7 +320,7 @@ namespace MyInventory.Model.Assets
                     OmvPrimitive.Scale,
                     OmvPrimitive.Rotation);
 
-                bool created = primCreated.WaitOne(30 * 1000, false);
+                bool created = primCreated.WaitOne(MainClass.LongTimeout, false);
                 client.Objects.ObjectUpdate -= handler;
                 if (!created)
                     throw new GridConnectionException("Timeout waiting for prim creation");
@@ -330,20 +330,20 @@ namespace MyInventory.Model.Assets
             {
                 task.CreateContext();
 
-                foreach (Item obj in TaskFolder.Items)
+                foreach (Item item in TaskFolder.Items)
                 {
-                    task.AddItemToCurrentContext(obj, delegate(IEnumerable<Item> list)
+                    task.AddItemToCurrentContext(item, delegate(IEnumerable<Item> list)
                     {
-                        foreach (Item scr in list)
+                        foreach (Item uploadedItem in list)
                         {
-                            if (scr != null)
+                            if (uploadedItem != null)
                             {
-                                if (scr.InventoryType == InventoryType.LSL)
+                                if (uploadedItem.InventoryType == InventoryType.LSL)
                                     client.Inventory.CopyScriptToTask(
-                                        OmvPrimitive.LocalID, scr.ToOmvItem(), true);
+                                        OmvPrimitive.LocalID, uploadedItem.ToOmvItem(), true);
                                 else
                                     client.Inventory.UpdateTaskInventory(
-                                            OmvPrimitive.LocalID, scr.ToOmvItem());
+                                            OmvPrimitive.LocalID, uploadedItem.ToOmvItem());
                                 // in these cases we need to delete the uploaded item, otherwise it looks like
                                 // we have two scripts in inventory.  For now we are doing an LL style delete
                                 // which puts it into the user's trash folder.  It would be ideal if it was 
@@ -351,7 +351,7 @@ namespace MyInventory.Model.Assets
                                 // will eventually get cleaned its probably ok for now.
 
                                 System.Threading.Thread.Sleep(100);
-                                Utilities.HardDeleteItem(client, scr.Id);                            
+                                Utilities.HardDeleteItem(client, uploadedItem.Id);                            
                             }
                         }
                     });
@@ -466,10 +466,10 @@ namespace MyInventory.Model.Assets
             }
             else if (prim.Type == PrimType.Mesh)
             {
-                MeshAsset asset0 = new MeshAsset(prim.Sculpt.SculptTexture.Guid);
-                if (asset0 != null)
+                MeshAsset meshAsset = new MeshAsset(prim.Sculpt.SculptTexture.Guid);
+                if (meshAsset != null)
                 {
-                    task.AddAssetToQueue(asset0, delegate(Asset t)
+                    task.AddAssetToQueue(meshAsset, delegate(Asset t)
                     {
                         this.Mesh = new MeshReference((MeshAsset)t);
                     });
@@ -710,7 +710,7 @@ namespace MyInventory.Model.Assets
         /// </summary>
         private static ProfileShape ReadProfileShape(XmlReader reader, string name)
         {
-            return (ProfileShape)ProfileShape.Parse(
+            return (ProfileShape)Enum.Parse(
                     typeof(ProfileShape),
                     reader.ReadElementString(name));
         }
@@ -720,7 +720,7 @@ namespace MyInventory.Model.Assets
         /// </summary>
         private static HoleType ReadHoleType(XmlReader reader, string name)
         {
-            return (HoleType)HoleType.Parse(
+            return (HoleType)Enum.Parse(
                     typeof(HoleType),
                     reader.ReadElementString(name));
         }
@@ -759,10 +759,10 @@ namespace MyInventory.Model.Assets
             p.OmvPrimitive.Scale = reader.ConditionalReadVector("Scale");
             result.State = (byte)reader.ReadElementContentAsInt("State", string.Empty);
 
-            byte sh1 = (byte)Prim.ReadProfileShape(reader, "ProfileShape");
-            byte sh2 = (byte)Prim.ReadHoleType(reader, "HollowShape");
+            byte profileShape = (byte)Prim.ReadProfileShape(reader, "ProfileShape");
+            byte holeType = (byte)Prim.ReadHoleType(reader, "HollowShape");
 
-            result.profileCurve = (byte)(sh1 | sh2);
+            result.profileCurve = (byte)(profileShape | holeType);
             return result;
         }
 
@@ -897,7 +897,7 @@ namespace MyInventory.Model.Assets
             result.SitTargetOrientation = reader.ReadQuaternion("SitTargetOrientation");
             result.SitTargetPosition = reader.ReadVector("SitTargetPosition", CompoundElement.Deep);
             Vector3 sitTargetPositionLL = reader.ReadVector("SitTargetPositionLL", CompoundElement.Deep);
-            Quaternion sitTageOrientationLL = reader.ReadQuaternion("SitTargetOrientationLL");
+            Quaternion sitTargetOrientationLL = reader.ReadQuaternion("SitTargetOrientationLL");
             result.OmvPrimitive.ParentID = (uint)reader.ReadElementContentAsLong("ParentID", string.Empty);
             result.OmvPrimitive.Properties.CreationDate = Utils.UnixTimeToDateTime(reader.ReadElementContentAsInt("CreationDate", string.Empty));
             result.OmvPrimitive.Properties.Category = (ObjectCategory)reader.ReadElementContentAsInt("Category", string.Empty);
@@ -1137,7 +1137,7 @@ namespace MyInventory.Model.Assets
                 // there is a difference between not writing this element at all and
                 // writing an empty one.
                 writer.WriteValue("SculptTexture", UUID.Zero);
-                writer.WriteValue("SculptType", 0);
+                writer.WriteValue("SculptType", (int)SculptType.None);
                 writer.WriteValue("SculptData", string.Empty);
             }
         }

@@ -27,11 +27,11 @@ namespace MyInventory.Model.Assets
             }
 
             // Uploade dependencies and change references
-            AssetWearable clClone = GetOmvImplementation();
-            clClone.Decode();
+            AssetWearable wearable = GetOmvImplementation();
+            wearable.Decode();
 
             Dictionary<Guid, Guid> textureMapping = new Dictionary<Guid, Guid>();
-            foreach (KeyValuePair<AvatarTextureIndex, UUID> texEntry in clClone.Textures)
+            foreach (KeyValuePair<AvatarTextureIndex, UUID> texEntry in wearable.Textures)
             {
                 AssetReference subAssetRef = SubAssets.FirstOrDefault(
                     (r) => { return r.Reference == texEntry.Value.Guid; });
@@ -55,22 +55,22 @@ namespace MyInventory.Model.Assets
             if (!task.Destination.IsTaskFolder)
                 task.PopDestination();
 
-            List<AvatarTextureIndex> keys = clClone.Textures.Keys.ToList();
+            List<AvatarTextureIndex> keys = wearable.Textures.Keys.ToList();
             for (int i = 0; i < keys.Count; i++)
             {
                 var texKey = keys[i];
                 Guid mappedId;
-                if (textureMapping.TryGetValue(clClone.Textures[texKey].Guid, out mappedId))
-                    clClone.Textures[texKey] = mappedId.ToUUID();
+                if (textureMapping.TryGetValue(wearable.Textures[texKey].Guid, out mappedId))
+                    wearable.Textures[texKey] = mappedId.ToUUID();
             }
-            clClone.Encode();
+            wearable.Encode();
 
             Asset assetToUpload = (Asset)Clone();
-            assetToUpload.Data = clClone.AssetData;
-            Item cl = Utilities.UploadAssetViaUdp(client, task.Destination, task.Item, assetToUpload);
-            if (cl != null)
-                task.Destination.AddChild(cl);
-            subItems.Add(cl);
+            assetToUpload.Data = wearable.AssetData;
+            Item wearableItem = Utilities.UploadAssetViaUdp(client, task.Destination, task.Item, assetToUpload);
+            if (wearableItem != null)
+                task.Destination.AddChild(wearableItem);
+            subItems.Add(wearableItem);
             return subItems;
         }
 
