@@ -79,7 +79,7 @@ namespace MyInventory.Sources.Grid
 					
 					if (itemId != Guid.Empty)
 					{
-						InventoryItem inventoryItem = mClient.Inventory.FetchItem(new UUID(itemId), mClient.Self.AgentID, 30 * 1000);
+						InventoryItem inventoryItem = mClient.Inventory.FetchItem(new UUID(itemId), mClient.Self.AgentID, MainClass.LongTimeout);
 						if (inventoryItem != null)
 						{
 							if (inventoryItem.Permissions.OwnerMask.HasFlag(PermissionMask.Copy))

@@ -151,22 +151,22 @@ namespace MyInventory.Sources.Iar
             FolderType = FolderType.None;
             AssetType = OpenMetaverseTypes.AssetType.Unknown;
             Id = Guid.Empty;
-            foreach(KeyValuePair<string, FolderType> KeyValue in knownFolders)
+            foreach(KeyValuePair<string, FolderType> knownFolder in knownFolders)
             {
-                if(filePath.StartsWith(KeyValue.Key))
+                if(filePath.StartsWith(knownFolder.Key))
                 {
-                    FolderType = KeyValue.Value;
+                    FolderType = knownFolder.Value;
                     break;
                 }
             }
 
             if(FolderType == FolderType.Asset)
             {
-                foreach(KeyValuePair<OpenMetaverseTypes.AssetType, string> KeyValue in assetTypeNames)
+                foreach(KeyValuePair<OpenMetaverseTypes.AssetType, string> assetTypeName in assetTypeNames)
                 {
-                    if(filePath.EndsWith(KeyValue.Value))
+                    if(filePath.EndsWith(assetTypeName.Value))
                     {
-                        AssetType = KeyValue.Key;
+                        AssetType = assetTypeName.Key;
                         break;
                     }
                 }

@@ -26,9 +26,9 @@ namespace MyInventory.Sources.Iar
 	public class IarSource : ISource, ICouchDocument, ICanJson
 	{
 		/// <summary>
-		/// Describes the shape of a prim used in conjunction with OpenMetaverse.HollowShape to determine
+		/// Describes the shape of a prim used in conjunction with OpenSim.Framework.HollowShape to determine
 		/// the full shape of a path in a prim.
-		/// Sourced from OpenMetaverse.
+		/// Sourced from OpenSim.
 		/// </summary>
 		private enum ProfileShape : byte
 		{
@@ -249,7 +249,7 @@ namespace MyInventory.Sources.Iar
 						while (ze != null) {
 							if (ze.IsFile
 							    && IsValidExtension (Path.GetExtension (ze.Name))
-							    && ze.IsCrypted == false) {
+							    && !ze.IsCrypted) {
 								entryCount++;
 							}
 
@@ -276,10 +276,10 @@ namespace MyInventory.Sources.Iar
 			
 			// ensure that filePath is checked for validity before you call this!
 			using (IarReader iar = new IarReader (mFilename)) {
-				string paddedFilename;
+				string entryPath;
 				Stream data;
 
-				while (iar.Read (out paddedFilename, out data)) {
+				while (iar.Read (out entryPath, out data)) {
 					if (iar.FolderType == FolderType.Inventory &&
 						data.Length == 0) {
 						// these are folders, we can ignore them
@@ -386,10 +386,7 @@ namespace MyInventory.Sources.Iar
 					}
 				}
 			} else {
-				if (Context.Assets.HasAsset (mCouchDb, assetId))
-					return true;
-				else
-					return false;
+				return Context.Assets.HasAsset (mCouchDb, assetId);
 			}
 			
 			return true;
@@ -641,22 +638,22 @@ namespace MyInventory.Sources.Iar
 			// this could be weird as all hell if it
 			// ever happens
 
-			ObjectAsset obj = null;
+			ObjectAsset objectAsset = null;
 
 			try {
-				obj = (ObjectAsset)Context.Assets.GetByAssetId (mCouchDb, assetId);
+				objectAsset = (ObjectAsset)Context.Assets.GetByAssetId (mCouchDb, assetId);
 			} catch {}
 			
-			if (obj == null) {
-				obj = new ObjectAsset (assetId);
+			if (objectAsset == null) {
+				objectAsset = new ObjectAsset (assetId);
 			}
 			
 			try {
-				obj.Primitives = BuildPrimitivesFromXml (data);
+				objectAsset.Primitives = BuildPrimitivesFromXml (data);
 
 				// this is basically around about the only interesting bit of data we
 				// require which is how to compose objects together.
-				foreach (Prim prim in obj.Primitives) {
+				foreach (Prim prim in objectAsset.Primitives) {
 					if (prim.DefaultTexture != null) {
 						mAssetDependencies.AddDependency (
 							assetId,
@@ -687,8 +684,8 @@ namespace MyInventory.Sources.Iar
 					}
 				}
 				
-				Context.Assets.Save (couchDb, obj, mIsReimporting);
-				mAssetsLoaded.Add (obj.Id);
+				Context.Assets.Save (couchDb, objectAsset, mIsReimporting);
+				mAssetsLoaded.Add (objectAsset.Id);
 			} catch (XmlException e) {
 				Logger.ErrorFormat ("XML object could not be parsed: {0}", e.Message);
 
@@ -736,7 +733,7 @@ namespace MyInventory.Sources.Iar
 			}
 			
 			if (allowedDrop) {
-				primitive.Flags |= (PrimFlags)0x10000;
+				primitive.Flags |= PrimFlags.AllowInventoryDrop;
 			}			
 			
 			if (primitive.Properties == null) {
@@ -880,7 +877,7 @@ namespace MyInventory.Sources.Iar
 			int linkNum = reader.ReadElementContentAsInt ("LinkNum", string.Empty);
 			primitive.ClickAction = (ClickAction)(byte)reader.ReadElementContentAsInt ("ClickAction", string.Empty);
 			reader.ReadStartElement ("Shape");
-			primitive.PrimData.ProfileCurve = (ProfileCurve)(int)(byte)reader.ReadElementContentAsInt ("ProfileCurve", string.Empty);
+			primitive.PrimData.ProfileCurve = (ProfileCurve)(byte)reader.ReadElementContentAsInt ("ProfileCurve", string.Empty);
 			
 			byte[] textureEntry = Convert.FromBase64String (reader.ReadElementString ("TextureEntry"));
 			primitive.Textures = new Primitive.TextureEntry (textureEntry, 0, textureEntry.Length);
