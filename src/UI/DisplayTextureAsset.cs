@@ -84,7 +84,7 @@ namespace MyInventory.UI
 			try
 			{
 				OpenJPEG.J2KLayerInfo[] layers; // not used, passed in for size func
-				System.Int32 components = -1; // -1 -- auto detect		
+				int components;
 				OpenJPEG.DecodeLayerBoundaries(image, out layers, out components);
 
 				if (components > 0)

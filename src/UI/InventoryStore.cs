@@ -169,28 +169,28 @@ namespace MyInventory.UI
 		
 		public bool IsNodeAttachedViaLink(TreeIter iter)
 		{
-			TreeIter x = iter;
-			TreeIter p;
+			TreeIter current = iter;
+			TreeIter parent;
 			
 			// traverse towards the root and find out if we pass an id
-			InventoryNode i = null;
+			InventoryNode firstNode = null;
 			
-			while (this.IterParent(out p, x))
+			while (this.IterParent(out parent, current))
 			{
-				if (i == null)
+				if (firstNode == null)
 				{
 					// store the first id we see
-					i = base.GetValue(x, 0) as InventoryNode;
+					firstNode = base.GetValue(current, 0) as InventoryNode;
 				}
 				
-				x = p;
+				current = parent;
 			}
 			
-			// x is now the root node
-			Folder f = (Folder)this.GetValue(x, 0);
+			// current is now the root node
+			Folder root = (Folder)this.GetValue(current, 0);
 			
 			// check if the id of the first node is different from the root folder's id
-			return i != null && f.InventoryId != i.InventoryId;
+			return firstNode != null && root.InventoryId != firstNode.InventoryId;
 		}
 
 		public void ShowInventory(Inventory inventory)

@@ -346,7 +346,7 @@ namespace MyInventory.UI
                             InventoryNode node = (InventoryNode)e;
                             var upload = new OpenSimDirectUpload();
                             upload.Upload(account, mDestinationInventoryStore.PathToNode(node), node);
-                        };
+                        }
                         dest.Activated += handler;
                         exportMenu.Append(dest);
                     }
@@ -354,7 +354,7 @@ namespace MyInventory.UI
 
                 // Make sure the submenu items get shown when needed
                 export.Selected += (sender, args) => { foreach (MenuItem i in exportMenu.Children) i.Show(); };
-                export.Deselected += (sender, args) => { foreach (MenuItem i in exportMenu.Children) i.Hide(); }; ;
+                export.Deselected += (sender, args) => { foreach (MenuItem i in exportMenu.Children) i.Hide(); };
 
                 // Add the the export menu to the context menu
                 menuItems.Add(export);
@@ -632,17 +632,17 @@ namespace MyInventory.UI
                     if (typeof(Assets.TextureAsset).IsAssignableFrom(asset.GetType()))
                         DisplayTextureAsset(item, (asset as Assets.TextureAsset));
                     else if (typeof(Assets.ClothingAsset).IsAssignableFrom(asset.GetType()))
-                        DisplayTexturalAsset(item, (asset as Assets.ClothingAsset));
+                        DisplayTexturalAsset(item, asset);
                     else if (typeof(Assets.BodypartAsset).IsAssignableFrom(asset.GetType()))
-                        DisplayTexturalAsset(item, (asset as Assets.BodypartAsset));
+                        DisplayTexturalAsset(item, asset);
                     else if (typeof(Assets.ScriptAsset).IsAssignableFrom(asset.GetType()))
-                        DisplayTexturalAsset(item, (asset as Assets.ScriptAsset));
+                        DisplayTexturalAsset(item, asset);
                     else if (typeof(Assets.LandmarkAsset).IsAssignableFrom(asset.GetType()))
-                        DisplayTexturalAsset(item, (asset as Assets.LandmarkAsset));
+                        DisplayTexturalAsset(item, asset);
                     else if (typeof(Assets.NotecardAsset).IsAssignableFrom(asset.GetType()))
-                        DisplayTexturalAsset(item, (asset as Assets.NotecardAsset));
+                        DisplayTexturalAsset(item, asset);
                     else if (typeof(Assets.GestureAsset).IsAssignableFrom(asset.GetType()))
-                        DisplayTexturalAsset(item, (asset as Assets.GestureAsset));
+                        DisplayTexturalAsset(item, asset);
                     else
                         DisplayGenericAsset(item, asset);
                 }
@@ -759,7 +759,7 @@ namespace MyInventory.UI
                         continue;
                     }
 
-                    IarSource s = new IarSource(@file);
+                    IarSource s = new IarSource(file);
                     s.Initialize(mCouchDb);
                     MyInventory.Sources.Iar.Repositories.Iars.Save(this.mCouchDb, s);
                     EventPublisher.Publish(new SourceCreatedEvent(s), this);
