@@ -408,7 +408,7 @@ namespace MyInventory.Model
             return ret;
         }
 
-        public bool IsLink { get { return AssetType == global::OpenMetaverse.AssetType.Link || AssetType == global::OpenMetaverse.AssetType.LinkFolder; } }
+        public bool IsLink { get { return AssetType == OpenMetaverse.AssetType.Link || AssetType == OpenMetaverse.AssetType.LinkFolder; } }
         public Guid LinkTargetId { get { return IsLink ? AssetId : Guid.Empty; } }
         #endregion Public Methods
 
@@ -423,7 +423,7 @@ namespace MyInventory.Model
                 DetermineIcon();
             else
             {
-                if (Parent != null && Parent.PreferredType != global::OpenMetaverse.AssetType.TrashFolder)
+                if (Parent != null && Parent.PreferredType != OpenMetaverse.AssetType.TrashFolder)
                     Logger.InfoFormat("Asset is missing from '{0}' id='{1}'", Name, AssetLink.Reference);
             }
             IsDirty = false;
