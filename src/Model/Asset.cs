@@ -457,7 +457,7 @@ namespace MyInventory.Model
         public void WriteJson(JsonWriter writer)
         {
             writer.WritePropertyName("_id");
-            writer.WriteValue(Id);
+            writer.WriteValue(Id.ToString());
 
             if (!String.IsNullOrEmpty(Rev))
             {

@@ -214,8 +214,8 @@ namespace MyInventory.Model
         protected static string IconPath(string name)
         {
             return Path.Combine(
-                    Context.GetSetting("Paths", "Icons", @"./Icons"),
-                    name);
+                Context.GetSetting("Paths", "Icons", @"./Icons"),
+                name);
         }
 
         static Element()
